@@ -1,0 +1,10 @@
+namespace TELTATRO.CatapultMsWordImportKit
+{
+    public enum SplitType
+    {
+        SplitOnStyle,
+        PageBreak,
+        MaxCharLimitReached,
+        None
+    }
+}
