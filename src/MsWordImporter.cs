@@ -5,14 +5,10 @@ using System.Linq;
 using System.Xml;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.CoreKit;
-using TELTATRO.CoreKit.Xml;
-using TELTATRO.CompressionKit.Compression;
-using TELTATRO.CoreKit.DateTimeFormatting;
 using TELTATRO.CssKit;
 using TELTATRO.XmlKit;
 using TELTATRO.HtmlKit;
 using TELTATRO.MsWordKit;
-using TELTATRO.XmlTextKit;
 using TELTATRO.XmlFormatKit;
 using TELTATRO.XmlTableStyleKit;
 
@@ -92,7 +88,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			//Load Import css
 			CssStylesheet importCss = new CssStylesheet();
 			
-			IUrl importCssLocation = ((CatapultImportFile)ImportDocument).Stylesheet;
+			IUrl importCssLocation = ImportDocument.Stylesheet;
 			if (importCssLocation != null && !importCssLocation.IsEmpty)
 			{
 				if (importCssLocation.DoesFileExist() && importCss.TryLoad(importCssLocation) && CreateNewStylesheet)
@@ -326,7 +322,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 							string tag  = null;
 							StyleMappingType mappingType;
 							GetReplacementHtmlTag(styleName, out newBlock, out tag, out mappingType, true);
-							bool makeClass = mappingType == StyleMappingType.CSS;
+							bool makeClass = mappingType != StyleMappingType.Normal;
 							XmlNode block = mBlockStack.Peek();
 							if (!string.IsNullOrEmpty(newBlock) && block.LocalName == "p" && block.LocalName != newBlock)
 							{
@@ -506,7 +502,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			if (!mParsingHeaderFooter && mContinueFromUrl != null)
 			{
 				XmlNode refPara = XmlDocumentWrapper.CreateElement(mTargetDoc, "p");
-				XmlNode xref = XmlDocumentWrapper.CreateElement(mTargetDoc, "MadCap:xref");
+				XmlNode xref = XmlDocumentWrapper.CreateElement(mTargetDoc, "TorbeTra:xref");
 				refPara.AppendChild(xref);
 				xref.SetAttribute("href", mContinueFromUrl.GetFileNameAndExtension());
 				xref.SetAttribute("class", "ContinueFrom");

@@ -17,8 +17,6 @@ namespace TELTATRO.CatapultMsWordImportKit {
 	using TELTATRO.XmlFormatKit;
 	using TELTATRO.XmlKit;
 	using TELTATRO.XmlTableStyleKit;
-	using TELTATRO.XmlTextKit;
-	using S = TELTATRO.CatapultProjectKit.ProjectStrings;
 
 	public partial class MsWordImporter : ImporterBase {
 

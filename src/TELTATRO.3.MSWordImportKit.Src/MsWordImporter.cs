@@ -13,7 +13,6 @@ using TELTATRO.XmlTableStyleKit;
 using System.Collections;
 using Microsoft.Win32;
 using TELTATRO.XmlFormatKit;
-using TELTATRO.XmlTextKit;
 
 
 namespace TELTATRO.CatapultMsWordImportKit
@@ -137,7 +136,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			}
 
 			if (KeepSourceLinks)
-				XmlNodeWrapper.SetAttribute(doc.DocumentElement, "MadCap:sourceDocument", mSourceUrl.ToFileSystemPath());
+				XmlNodeWrapper.SetAttribute(doc.DocumentElement, "TorbeTra:sourceDocument", mSourceUrl.ToFileSystemPath());
 
 			if (!mNewProjectImport)
 			{
@@ -426,7 +425,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			{
 				XmlNode para = XmlNodeWrapper.AddChild(XmlNodeWrapper.LookupDecendant(mTargetDoc.DocumentElement, "body"), "p");
 
-				XmlNode anchor = XmlDocumentWrapper.CreateElement(mTargetDoc, "MadCap:xref");
+				XmlNode anchor = XmlDocumentWrapper.CreateElement(mTargetDoc, "TorbeTra:xref");
 				para.AppendChild(anchor);
 
 				string continueBookmark = string.Format("Continue{0}", mContinueBookmark++);
@@ -442,7 +441,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 				if (!mContinueToStyleAdded)
 				{
-					CssRulesetItem ruleset = new CssRulesetItem("MadCap|xref", "ContinueTo");
+					CssRulesetItem ruleset = new CssRulesetItem("TorbeTra|xref", "ContinueTo");
 					ruleset.Add("mc-format", ImportDocument.ContinuedLinkFormat);
 					AddRulesetToStylesheet(ref ruleset);
 
@@ -456,7 +455,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 				mContinueFromUrl = mTargetUrl;
 				if (!mContinueFromStyleAdded)
 				{
-					CssRulesetItem ruleset = new CssRulesetItem("MadCap|xref", "ContinueFrom");
+					CssRulesetItem ruleset = new CssRulesetItem("TorbeTra|xref", "ContinueFrom");
 					ruleset.Add("mc-format", ImportDocument.ContinuedFromLinkFormat);
 					AddRulesetToStylesheet(ref ruleset);
 					mContinueFromStyleAdded = true;

@@ -13,7 +13,6 @@ using TELTATRO.MsWordKit;
 using TELTATRO.XmlFormatKit;
 using TELTATRO.XmlKit;
 using TELTATRO.XmlTableStyleKit;
-using TELTATRO.XmlTextKit;
 
 namespace TELTATRO.CatapultMsWordImportKit
 {

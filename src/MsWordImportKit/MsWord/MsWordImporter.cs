@@ -6,14 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 
-using TELTATRO.CatapultMsWordImportKit.Resources;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.CoreKit;
 using TELTATRO.CssKit;
 using TELTATRO.HtmlKit;
 using TELTATRO.MsWordKit;
 using TELTATRO.XmlKit;
-using TELTATRO.XmlTextKit;
 using TELTATRO.XmlFormatKit;
 using TELTATRO.XmlTableStyleKit;
 

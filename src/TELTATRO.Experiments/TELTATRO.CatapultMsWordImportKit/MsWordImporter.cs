@@ -476,7 +476,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                                 }
                                 else if (ConvertPageBreaks)
                                 {
-                                    XmlNode pageBreak = XmlDocumentWrapper.CreateElement(mTargetDoc, "MadCap:pageBreak");
+                                    XmlNode pageBreak = XmlDocumentWrapper.CreateElement(mTargetDoc, "TorbeTra:pageBreak");
                                     for (XmlNode parent = mBlockStack.Peek(); parent.ParentNode != null; parent = parent.ParentNode)
                                     {
                                         if (parent.Name == "body" && parent.LastChild != null)
@@ -532,8 +532,8 @@ namespace TELTATRO.CatapultMsWordImportKit
                                 {
                                     ParseIndexKeyword(instrText);
                                 }
-                                else if (instrText.StartsWith("PRIVATE:MADCAP:"))
-                                    ParseMadCapField(instrText);
+                                else if (instrText.StartsWith("PRIVATE:TORBETRA:"))
+                                    ParseTorbeTraField(instrText);
                                 else
                                     ParseFieldCode(instrText);
                             }
@@ -625,8 +625,8 @@ namespace TELTATRO.CatapultMsWordImportKit
                     {
                         if (spanElement.ParentNode != null) spanElement.ParentNode.RemoveChild(spanElement);
                         if (spanElement.PreviousSibling != null && 
-                            spanElement.PreviousSibling.Name != "MadCap:footnote" && 
-                            spanElement.PreviousSibling.Name != "MadCap:xref")
+                            spanElement.PreviousSibling.Name != "TorbeTra:footnote" && 
+                            spanElement.PreviousSibling.Name != "TorbeTra:xref")
                             spanElement.PreviousSibling.InnerText += " "; // Needs to remain a space for non MadCap outputs
                         else
                             mBlockStack.Peek().InnerXml += " ";

@@ -333,7 +333,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			if ( styleValue != null )
 			{
 				Value value = new Value( styleValue );
-				if (value.Unit == Unit.Pt)
+				if (value.Unit == Unit.Twip)
 				{
 					double setWidthValue = double.Parse(styleValue);
 					ruleset.Set( "width", ConvertTwipsToPixels(setWidthValue), null );
@@ -348,7 +348,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			if ( styleValue != null )
 			{
 				Value value = new Value( styleValue );
-				if (value.Unit == Unit.Pt)
+				if (value.Unit == Unit.Twip)
 				{
 					double setHeightValue = double.Parse(styleValue);
 					ruleset.Set( "height", ConvertTwipsToPixels(setHeightValue), null );

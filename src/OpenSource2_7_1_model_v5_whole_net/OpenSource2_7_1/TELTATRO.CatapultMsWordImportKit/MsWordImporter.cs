@@ -13,7 +13,6 @@ using TELTATRO.HtmlKit;
 using TELTATRO.XmlFormatKit;
 using TELTATRO.XmlKit;
 using TELTATRO.XmlTableStyleKit;
-using TELTATRO.XmlTextKit;
 using PageSize = TELTATRO.CatapultMsWordImportKit.Converter.Data.PageSize;
 
 namespace TELTATRO.CatapultMsWordImportKit {

@@ -7,12 +7,12 @@ using TELTATRO.XmlKit;
 
 namespace TELTATRO.CatapultMsWordImportKit
 {
-  public class MsWordImportDocument : Controller
+  public class CatapultImportWordFile : Controller
   {    
     #region Members
     
-    private Dictionary<string, string> mParagraphStyleMap = new Dictionary<string, string>();
-    private Dictionary<string, string> mCharacterStyleMap = new Dictionary<string, string>();    
+    private Dictionary<string, KeyValuePair<string, string>> mParagraphStyleMap = new Dictionary<string, KeyValuePair<string, string>>();
+    private Dictionary<string, KeyValuePair<string, string>> mCharacterStyleMap = new Dictionary<string, KeyValuePair<string, string>>();    
     private UrlList mFiles = new UrlList();
     private UrlTimeStampList mGeneratedFiles = new UrlTimeStampList();
     private XmlDocument mXmlDocument;
@@ -137,6 +137,161 @@ namespace TELTATRO.CatapultMsWordImportKit
         XmlNodeWrapper.SetAttribute(XmlRoot, "MinCharLimit", value); 
       }      
     }
+
+    // UseLegacyMappingBehavior
+    public bool UseLegacyMappingBehavior {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "UseLegacyMappingBehavior", false); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "UseLegacyMappingBehavior", value); 
+      }      
+    }
+
+    // PreserveMappedStyles
+    public bool PreserveMappedStyles {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "PreserveMappedStyles", true); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "PreserveMappedStyles", value); 
+      }      
+    }
+
+    // PreserveStyles
+    public bool PreserveStyles {
+      get { return UseLegacyMappingBehavior ? PreserveSourceStyles : PreserveMappedStyles; }
+    }
+
+    // CreateNewStylesheet
+    public bool CreateNewStylesheet {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "CreateNewStylesheet", false); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "CreateNewStylesheet", value); 
+      }      
+    }
+
+    // InlineFormatting
+    public InlineFormattingOption InlineFormatting {
+      get { 
+        InlineFormattingOption value;
+        return Enum.TryParse(XmlNodeWrapper.GetAttributeString(XmlRoot, "InlineFormatting", null), out value) ? value : InlineFormattingOption.AddCssStyles; 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "InlineFormatting", value); 
+      }      
+    }
+
+    // UseFirstHeadingAsTopicTitle
+    public bool UseFirstHeadingAsTopicTitle {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "UseFirstHeadingAsTopicTitle", false); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "UseFirstHeadingAsTopicTitle", value); 
+      }      
+    }
+
+    // AutoFitTables
+    public bool AutoFitTables {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "AutoFitTables", false); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "AutoFitTables", value); 
+      }      
+    }
+
+    // UseHeaderRows
+    public bool UseHeaderRows {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "UseHeaderRows", true); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "UseHeaderRows", value); 
+      }      
+    }
+
+    // TableStyles
+    public TableStyleOption TableStyles {
+      get { 
+        TableStyleOption value;
+        return Enum.TryParse(XmlNodeWrapper.GetAttributeString(XmlRoot, "TableStyles", null), out value) ? value : TableStyleOption.UseProjectStyle; 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "TableStyles", value); 
+      }      
+    }
+
+    // TableStyleSheet
+    public IUrl TableStyleSheet {
+      get { 
+        string ts = XmlNodeWrapper.GetAttributeString(XmlRoot, "TableStyleSheet", null);
+        return string.IsNullOrEmpty(ts) ? null : new Url(BaseUrl, ts); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "TableStyleSheet", value == null || BaseUrl == null ? value?.ToString() : value.ToRelative(BaseUrl).ToString()); 
+      }      
+    }
+
+    // UseListBullets
+    public bool UseListBullets {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "UseListBullets", true); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "UseListBullets", value); 
+      }      
+    }
+
+    // ConvertEquations
+    public bool ConvertEquations {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "ConvertEquations", true); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "ConvertEquations", value); 
+      }      
+    }
+
+    // GeneratePageLayouts
+    public bool GeneratePageLayouts {
+      get { 
+        return XmlNodeWrapper.GetAttributeBool(XmlRoot, "GeneratePageLayouts", false); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "GeneratePageLayouts", value); 
+      }      
+    }
+
+    // PageBreaks
+    public PageBreakOption PageBreaks {
+      get { 
+        PageBreakOption value;
+        return Enum.TryParse(XmlNodeWrapper.GetAttributeString(XmlRoot, "PageBreaks", null), out value) ? value : PageBreakOption.UsePageBreaks; 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "PageBreaks", value); 
+      }      
+    }
+
+    // ImportFolder
+    public string ImportFolder { 
+      set { XmlNodeWrapper.SetAttributeString(XmlRoot, "ImportFolder", value); }  
+      get { return XmlNodeWrapper.GetAttributeString(XmlRoot, "ImportFolder", null); }
+    }
+
+    // FilenameLength
+    public int FilenameLength {
+      get { 
+        return XmlNodeWrapper.GetAttributeInt(XmlRoot, "FilenameLength", 50); 
+      }
+      set { 
+        XmlNodeWrapper.SetAttribute(XmlRoot, "FilenameLength", value); 
+      }      
+    }
     
 
     // External Interface
@@ -207,21 +362,21 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 
     // ParagraphStylesMap
-    public IDictionary<string, string> ParagraphStylesMap { get { return mParagraphStyleMap; } }
+    public IDictionary<string, KeyValuePair<string, string>> ParagraphStylesMap { get { return mParagraphStyleMap; } }
 
     // CharacterStyleMap
-    public IDictionary<string, string> CharacterStyleMap {
+    public IDictionary<string, KeyValuePair<string, string>> CharacterStylesMap {
       get { return mCharacterStyleMap; }
     }
 
     #endregion
     #region Construction / Destruction
     // ctor
-    public MsWordImportDocument()
+    public CatapultImportWordFile()
     {
       mXmlDocument = new XmlDocument();
       mXmlDocument.InnerXml = "<MsWordImport/>";
-      mCharacterStyleMap["Hyperlink"] = "a.(MS Word Style)";
+      mCharacterStyleMap["Hyperlink"] = new KeyValuePair<string, string>("a.(MS Word Style)", null);
     }
 
     #endregion
@@ -287,25 +442,25 @@ namespace TELTATRO.CatapultMsWordImportKit
     {
       // Paragraph styles.
       XmlNode n = ParagraphStylesRoot;
-      mParagraphStyleMap = new Dictionary<string, string>();
+      mParagraphStyleMap = new Dictionary<string, KeyValuePair<string, string>>();
       if (n != null) {
         foreach (XmlNode photoNode in n.ChildNodes) {
           if (photoNode.Name == "Map") {
             string fromw = photoNode.GetAttributeString("From", null);
             string tow = photoNode.GetAttributeString("To", null);
-            mParagraphStyleMap[fromw] = tow;
+            mParagraphStyleMap[fromw] = new KeyValuePair<string, string>(tow, photoNode.GetAttributeString("Type", null));
           }
         }
       }
       
       n = CharacterStylesRoot;      
-      mCharacterStyleMap = new Dictionary<string, string> ();
+      mCharacterStyleMap = new Dictionary<string, KeyValuePair<string, string>> ();
       if (n != null) {
         foreach (XmlNode photoNode in n.ChildNodes) {
           if (photoNode.Name == "Map") {
             string fromw = photoNode.GetAttributeString("From", null);
             string tow = photoNode.GetAttributeString("To", null);
-            mCharacterStyleMap[fromw] = tow;
+            mCharacterStyleMap[fromw] = new KeyValuePair<string, string>(tow, photoNode.GetAttributeString("Type", null));
           }
         }
       }
@@ -349,19 +504,21 @@ namespace TELTATRO.CatapultMsWordImportKit
       // Paragraph styles.
       XmlNode n = mXmlDocument.DocumentElement.AquireChild("ParagraphStyles");
       foreach (string key in mParagraphStyleMap.Keys) {
-        string value = mParagraphStyleMap[key];
+        KeyValuePair<string, string> value = mParagraphStyleMap[key];
         XmlNode n1 = n.AddChild("Map");
         n1.SetAttribute("From", key);
-        n1.SetAttribute("To", value);
+        n1.SetAttribute("To", value.Key);
+        n1.SetAttribute("Type", value.Value);
       }
 
       // Character styles
       n = mXmlDocument.DocumentElement.AquireChild("CharacterStyles");
       foreach (string key in mCharacterStyleMap.Keys) {
-        string value = mCharacterStyleMap[key];
+        KeyValuePair<string, string> value = mCharacterStyleMap[key];
         XmlNode n1 = n.AddChild("Map");
         n1.SetAttribute("From", key);
-        n1.SetAttribute("To", value);
+        n1.SetAttribute("To", value.Key);
+        n1.SetAttribute("Type", value.Value);
       }
       
       // Url lists

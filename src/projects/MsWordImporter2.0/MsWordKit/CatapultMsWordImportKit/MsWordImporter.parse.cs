@@ -10,7 +10,6 @@ using TELTATRO.CssKit;
 using TELTATRO.HtmlKit;
 using TELTATRO.XmlKit;
 using TELTATRO.XmlFormatKit;
-using TELTATRO.XmlTextKit;
 using TELTATRO.XmlTableStyleKit;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.MsWordKit;

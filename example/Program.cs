@@ -1,0 +1,74 @@
+// The host's part of a Word import, as Catapult does it: load the import file, open or
+// create its project, have "Word" save each document as WordML into a temporary file
+// (here a copy of the WordML file), run the importer and print what it did.
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using TELTATRO.CatapultMsWordImportKit;
+using TELTATRO.CatapultProjectKit;
+using TELTATRO.CoreKit;
+
+namespace TELTATRO.CatapultMsWordImportKit.Example
+{
+	public static class Program
+	{
+		public static async Task<int> Main(string[] args)
+		{
+			if (args.Length != 1)
+			{
+				Console.Error.WriteLine("usage: Example <import file>");
+				return 2;
+			}
+
+			var importFile = new CatapultImportWordFile();
+			importFile.Load(new Url(Path.GetFullPath(args[0])));
+
+			IUrl projectFolder = new Url(importFile.BaseUrl, importFile.ProjectFolder ?? ".").ToUrl().AddFolder(string.Empty);
+			IUrl projectFile = new Url(projectFolder, importFile.ProjectName, CatapultProject.Extension);
+			bool newProject = !projectFile.DoesFileExist();
+			CatapultProject project = newProject ? CatapultProject.Create(projectFolder, importFile.ProjectName) : CatapultProject.Open(projectFile);
+
+			string temporaryFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+			var wordML = new UrlList();
+			foreach (IUrl document in importFile.Files)
+			{
+				var temporary = new Url(Path.Combine(temporaryFolder, document.GetFileName() + ".xml")) { Tag = new Url(document) };
+				File.Copy(document.ToFileSystemPath(), temporary.ToFileSystemPath());
+				wordML.Add(temporary);
+			}
+
+			var importer = new MsWordImporter { ImportDocument = importFile, SourceUrls = wordML, NewProjectImport = newProject };
+			importer.Initialize(project);
+			try
+			{
+				Console.WriteLine("Paragraph styles:");
+				foreach (string style in importer.GetUsedParagraphStyles())
+					Console.WriteLine("  {0}: {1}", style, importer.GetCssStylesForWordStyle(style));
+				Console.WriteLine("Character styles:");
+				foreach (string style in importer.GetUsedCharacterStyles())
+					Console.WriteLine("  {0}: {1}", style, importer.GetCssStylesForWordStyle(style));
+
+				importer.AssureMappedParagraphStyles(importFile);
+				bool ok = await importer.ImportAsync();
+
+				Console.WriteLine("Log:");
+				foreach (string entry in importer.ExecContext.Entries)
+					Console.WriteLine("  " + entry);
+				Console.WriteLine("Files written:");
+				foreach (IUrl url in importer.OutputUrls)
+					Console.WriteLine("  " + url.ToRelative(project.BaseUrl));
+				return ok ? 0 : 1;
+			}
+			catch (MsWordImportException e)
+			{
+				Console.Error.WriteLine(e.Entry);
+				return 1;
+			}
+			finally
+			{
+				importer.CleanUp();
+				Directory.Delete(temporaryFolder);
+			}
+		}
+	}
+}
