@@ -347,7 +347,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 		// https://support.microsoft.com/en-us/office/add-or-edit-hyperlinks-in-word-2633deb3-a887-49da-88a1-b0e6dd8ebf69
 		protected XmlNode CreateHyperlinkFromField(string instrText)
 		{
-			StringList list = new StringList(instrText, 'S');
+			StringList list = new StringList(instrText, ' ');
 			if (list.Count == 1)
 			{
 				//no href
