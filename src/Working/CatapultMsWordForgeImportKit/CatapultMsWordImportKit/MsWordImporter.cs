@@ -639,8 +639,7 @@ namespace TELTATRO.CatapultMsWordImportKit
           // There is a list, there is also a override if this list overrides one of the
           // list defintions.
 
-          XmlNode lvlOverride = list.LookupChild("w:lvlOverride");
-          if (lvlOverride != null)
+          foreach (XmlNode lvlOverride in list.LookupChildren("w:lvlOverride"))
           {
             int ilvlOverride = lvlOverride.GetAttributeInt("w:ilvl", -1);
             if (ilvlOverride == level)
