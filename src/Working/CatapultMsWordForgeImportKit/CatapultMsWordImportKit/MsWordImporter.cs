@@ -819,7 +819,7 @@ namespace TELTATRO.CatapultMsWordImportKit
           // Push it, its at the same level, its just a new type. If its the same type,
           // with the same depth, don't re-add it.
           if (topNode != null)
-            topNode.AppendChild(list);
+            (topNode.Name == "ol" || topNode.Name == "ul" ? topNode.LastChild : topNode).AppendChild(list);
           if (list.ParentNode == null)
             mBlockStack.Peek().AppendChild(list);
           mBlockStack.Push(list);
