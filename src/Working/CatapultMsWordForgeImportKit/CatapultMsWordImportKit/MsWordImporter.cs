@@ -639,8 +639,7 @@ namespace TELTATRO.CatapultMsWordImportKit
           // There is a list, there is also a override if this list overrides one of the
           // list defintions.
 
-          XmlNode lvlOverride = list.LookupChild("w:lvlOverride");
-          if (lvlOverride != null)
+          foreach (XmlNode lvlOverride in list.LookupChildren("w:lvlOverride"))
           {
             int ilvlOverride = lvlOverride.GetAttributeInt("w:ilvl", -1);
             if (ilvlOverride == level)
@@ -820,7 +819,7 @@ namespace TELTATRO.CatapultMsWordImportKit
           // Push it, its at the same level, its just a new type. If its the same type,
           // with the same depth, don't re-add it.
           if (topNode != null)
-            topNode.AppendChild(list);
+            (topNode.Name == "ol" || topNode.Name == "ul" ? topNode.LastChild : topNode).AppendChild(list);
           if (list.ParentNode == null)
             mBlockStack.Peek().AppendChild(list);
           mBlockStack.Push(list);
