@@ -186,7 +186,7 @@ namespace TELTATRO.CatapultMsWordImportKit {
       Value frameBottom;
       if ( footerContentHeight > pageMargins.Bottom ) {
         topFrameHeight += footerContentHeight;
-        frameBottom = pageMargins.Footer + footerContentHeight - pageMargins.Bottom;
+        frameBottom = footerContentHeight - pageMargins.Bottom;
       }
       else {
         topFrameHeight += pageMargins.Bottom;
@@ -387,6 +387,8 @@ namespace TELTATRO.CatapultMsWordImportKit {
 
     private void SaveHeaderFooterPageLayout(List<KeyValuePair<Url, XmlDocument>> pages) {
       foreach ( KeyValuePair<Url, XmlDocument> pageLayout in pages ) {
+        if ( pageLayout.Value.DocumentElement == null )
+          continue;
         ExecContext.LogStandard(
             string.Format(
             S.Get(34, "Saving Header/Footer page layout: {0}..."),
