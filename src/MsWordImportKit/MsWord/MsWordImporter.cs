@@ -95,12 +95,12 @@ namespace TELTATRO.CatapultMsWordImportKit
                     if (!string.IsNullOrEmpty(conditionalFormatType))
                     {
 
+                        // Create CSS for header
+                        CssRulesetItem styles = new CssRulesetItem();
+
                         // Check all nodes
                         foreach (XmlNode isSetNode in child.ChildNodes)
                         {
-                            // Create CSS for header
-                            CssRulesetItem styles = new CssRulesetItem();
-
                             // Run properties
                             if (isSetNode.Name == "w:rPr")
                                 ParseRunProperties(isSetNode, true, ref styles);
