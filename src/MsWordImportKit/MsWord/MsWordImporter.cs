@@ -583,6 +583,7 @@ namespace TELTATRO.CatapultMsWordImportKit
         private void ParseTable(XmlNode node)
         {
             mTableBorders = false;
+            mTableBodySetOnce = false;
             RemoveLeftoverListsFromStacks();
 
             // Create the table
