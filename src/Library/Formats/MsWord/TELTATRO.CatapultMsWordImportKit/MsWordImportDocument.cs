@@ -19,6 +19,7 @@ namespace TELTATRO.CatapultMsWordImportKit
     private StringList mNewTopicStyles = new StringList();
     private IUrl mSourceUrl;
     private IUrl mStylesheet;
+    private IUrl mTableStyleSheet;
     #endregion
     #region Properties
 
@@ -227,13 +228,8 @@ namespace TELTATRO.CatapultMsWordImportKit
 
     // TableStyleSheet
     public IUrl TableStyleSheet {
-      get { 
-        string ts = XmlNodeWrapper.GetAttributeString(XmlRoot, "TableStyleSheet", null);
-        return string.IsNullOrEmpty(ts) ? null : new Url(BaseUrl, ts); 
-      }
-      set { 
-        XmlNodeWrapper.SetAttribute(XmlRoot, "TableStyleSheet", value == null || BaseUrl == null ? value?.ToString() : value.ToRelative(BaseUrl).ToString()); 
-      }      
+      get { return mTableStyleSheet; }
+      set { mTableStyleSheet = value; }
     }
 
     // UseListBullets
@@ -474,6 +470,8 @@ namespace TELTATRO.CatapultMsWordImportKit
       if (!string.IsNullOrEmpty(ss)) {
         mStylesheet = new Url(BaseUrl, ss);
       }
+      string ts = XmlRoot.GetAttributeString("TableStyleSheet", null);
+      mTableStyleSheet = string.IsNullOrEmpty(ts) ? null : new Url(BaseUrl, ts);
 
       // Cache new topic styles
       var newtopicsnode = XmlRoot.LookupChild("NewTopicStyles");
@@ -531,6 +529,7 @@ namespace TELTATRO.CatapultMsWordImportKit
       } else {
         XmlRoot.SetAttribute("Stylesheet", null);
       }
+      XmlRoot.SetAttribute("TableStyleSheet", mTableStyleSheet == null || mTableStyleSheet.IsEmpty ? null : mTableStyleSheet.ToRelative(BaseUrl));
 
       // New topic styles
       var newtopicnode = XmlRoot.AquireChild("NewTopicStyles");
