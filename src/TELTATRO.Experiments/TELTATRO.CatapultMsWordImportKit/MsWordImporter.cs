@@ -466,13 +466,13 @@ namespace TELTATRO.CatapultMsWordImportKit
                             if (breakType == "page")
                             {
                                 if (IgnorePageBreaks)
-                                    break;
+                                    continue;
 
                                 mSplitType = SplitType.PageBreak;
                                 if (UsePageBreaks)
                                 {
                                     StartNewTargetDocument(node);
-                                    break;
+                                    continue;
                                 }
                                 else if (ConvertPageBreaks)
                                 {
@@ -486,7 +486,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                                         }
                                     }
                                 }
-                                break;
+                                continue;
                             }
                         }
                         else if (spanElement != null)
