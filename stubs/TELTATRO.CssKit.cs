@@ -1,8 +1,9 @@
 // Stand-in for TELTATRO.CssKit, the maker's CSS library (not available here).
 // A small CSS model written from the Word import kit's calls: it parses and writes real
-// CSS text (comments and rulesets with a tag.class selector), looks up rules, computes the
-// style of an element from the rules matching its tag and class, links stylesheets into a
-// topic's head and minimises or removes the topics' style attributes.
+// CSS text (comments, rulesets with a tag.class selector, and other selectors and at-rules kept
+// as written), looks up rules, computes the style of an element from the rules matching its
+// tag and class, links stylesheets into a topic's head and minimises or removes the topics'
+// style attributes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,6 +41,27 @@ namespace TELTATRO.CssKit
 		public override CssItem Clone()
 		{
 			return new CssCommentItem { Source = Source };
+		}
+
+		public override string ToString()
+		{
+			return Source;
+		}
+	}
+
+	/// <summary>An at-rule kept as written: a statement such as @import, or a block such as @media.</summary>
+	public class CssAtRuleItem : CssItem
+	{
+		public string Source { get; set; }
+
+		public override string ToFlatString()
+		{
+			return Source;
+		}
+
+		public override CssItem Clone()
+		{
+			return new CssAtRuleItem { Source = Source };
 		}
 
 		public override string ToString()
@@ -89,25 +111,56 @@ namespace TELTATRO.CssKit
 		}
 	}
 
+	/// <summary>A selector: one tag.class, or as written when it is more (a group, a combinator, a pseudo-class).</summary>
 	public class CssSelector
 	{
+		static readonly Regex SimpleRegex = new Regex(@"^[\w|*-]*(\.[\w-]+)?$");
+
+		string mText;
+		List<CssSimpleSelector> mGroup;
+
 		public CssSelector(string tag, string tagClass)
 		{
 			PrimarySelector = new CssSimpleSelector { Name = tag, PrimaryClass = string.IsNullOrEmpty(tagClass) ? null : tagClass };
 		}
 
+		/// <summary>The selector's tag.class; the first of a group.</summary>
 		public CssSimpleSelector PrimarySelector { get; private set; }
+
+		/// <summary>True when the selector is one tag.class alone.</summary>
+		public bool IsSimple { get { return mText == null; } }
+
+		/// <summary>True when the selector, or a tag.class of its group, applies to an element of the given name and class.</summary>
+		public bool Matches(string elementName, string elementClass)
+		{
+			if (IsSimple)
+				return PrimarySelector.Matches(elementName, elementClass);
+			return mGroup != null && mGroup.Any(s => s.Matches(elementName, elementClass));
+		}
 
 		public static CssSelector Parse(string text)
 		{
-			text = text.Split(',')[0].Trim();
+			text = Regex.Replace(text.Trim(), @"\s+", " ");
+			List<string> parts = text.Split(',').Select(p => p.Trim()).ToList();
+			CssSelector selector = ParseSimple(parts[0]);
+			if (parts.Count > 1 || !SimpleRegex.IsMatch(parts[0]))
+			{
+				selector.mText = string.Join(", ", parts);
+				if (parts.All(p => SimpleRegex.IsMatch(p)))
+					selector.mGroup = parts.Select(p => ParseSimple(p).PrimarySelector).ToList();
+			}
+			return selector;
+		}
+
+		static CssSelector ParseSimple(string text)
+		{
 			int dot = text.IndexOf('.');
 			return dot < 0 ? new CssSelector(text, null) : new CssSelector(text.Substring(0, dot), text.Substring(dot + 1));
 		}
 
 		public override string ToString()
 		{
-			return PrimarySelector.ToString();
+			return mText ?? PrimarySelector.ToString();
 		}
 	}
 
@@ -217,7 +270,7 @@ namespace TELTATRO.CssKit
 		{
 			var clone = new CssRulesetItem();
 			if (PrimarySelector != null)
-				clone.SetSelector(PrimarySelector.PrimarySelector.Name, PrimarySelector.PrimarySelector.PrimaryClass);
+				clone.PrimarySelector = CssSelector.Parse(PrimarySelector.ToString());
 			foreach (CssDeclarationItem decl in mDeclarations)
 				clone.mDeclarations.Add((CssDeclarationItem)decl.Clone());
 			return clone;
@@ -248,7 +301,7 @@ namespace TELTATRO.CssKit
 
 	public class CssStylesheet
 	{
-		static readonly Regex ItemRegex = new Regex(@"\s*(?:(?<comment>/\*.*?\*/)|(?<selector>[^{}]+?)\s*\{(?<body>(?:[^{}]|\{[^{}]*\})*)\})", RegexOptions.Singleline);
+		static readonly Regex ItemRegex = new Regex(@"\s*(?:(?<comment>/\*.*?\*/)|(?<atrule>@[^{};]*(?:;|\{(?:[^{}]|\{[^{}]*\})*\}))|(?<selector>[^{}]+?)\s*\{(?<body>(?:[^{}]|\{[^{}]*\})*)\})", RegexOptions.Singleline);
 
 		public IUrl SourceUrl { get; set; }
 
@@ -259,6 +312,12 @@ namespace TELTATRO.CssKit
 			get { return Items.OfType<CssRulesetItem>().Where(r => r.PrimarySelector != null); }
 		}
 
+		/// <summary>The rulesets whose selector is one tag.class alone: the ones looked up by tag and class.</summary>
+		IEnumerable<CssRulesetItem> SimpleRulesets
+		{
+			get { return Rulesets.Where(r => r.PrimarySelector.IsSimple); }
+		}
+
 		public void Parse(string text)
 		{
 			Items = new List<CssItem>();
@@ -266,6 +325,8 @@ namespace TELTATRO.CssKit
 			{
 				if (m.Groups["comment"].Success)
 					Items.Add(new CssCommentItem { Source = m.Groups["comment"].Value });
+				else if (m.Groups["atrule"].Success)
+					Items.Add(new CssAtRuleItem { Source = m.Groups["atrule"].Value });
 				else
 				{
 					var rule = new CssRulesetItem();
@@ -297,7 +358,7 @@ namespace TELTATRO.CssKit
 
 		public override string ToString()
 		{
-			return string.Concat(Items.Select(i => i.ToString() + (i is CssCommentItem ? "\r\n" : string.Empty)));
+			return string.Concat(Items.Select(i => i.ToString() + (i is CssRulesetItem ? string.Empty : "\r\n")));
 		}
 
 		public void Save(bool unused = true)
@@ -326,7 +387,7 @@ namespace TELTATRO.CssKit
 		{
 			if (string.IsNullOrEmpty(tagClass))
 				tagClass = null;
-			return Rulesets.FirstOrDefault(r => (r.PrimarySelector.PrimarySelector.Name ?? string.Empty).EqualsIgnoreCase(tag ?? string.Empty) &&
+			return SimpleRulesets.FirstOrDefault(r => (r.PrimarySelector.PrimarySelector.Name ?? string.Empty).EqualsIgnoreCase(tag ?? string.Empty) &&
 			                                    r.PrimarySelector.PrimarySelector.PrimaryClass == tagClass);
 		}
 
@@ -335,7 +396,7 @@ namespace TELTATRO.CssKit
 		{
 			CssSimpleSelector sel = styles.PrimarySelector.PrimarySelector;
 			string baseClass = sel.PrimaryClass ?? string.Empty;
-			return Rulesets.FirstOrDefault(r =>
+			return SimpleRulesets.FirstOrDefault(r =>
 				(r.PrimarySelector.PrimarySelector.Name ?? string.Empty).EqualsIgnoreCase(sel.Name ?? string.Empty) &&
 				Regex.IsMatch(r.PrimarySelector.PrimarySelector.PrimaryClass ?? string.Empty, "^" + Regex.Escape(baseClass) + "[0-9]*$") &&
 				r.HasEqualDeclarations(styles));
@@ -353,7 +414,7 @@ namespace TELTATRO.CssKit
 
 		public List<CssRulesetItem> CollectRulesWithClass(string tagClass)
 		{
-			return Rulesets.Where(r => r.PrimarySelector.PrimarySelector.PrimaryClass == tagClass).ToList();
+			return SimpleRulesets.Where(r => r.PrimarySelector.PrimarySelector.PrimaryClass == tagClass).ToList();
 		}
 
 		/// <summary>The declarations of the rules that match the element's tag and class, the more specific last.</summary>
@@ -361,7 +422,7 @@ namespace TELTATRO.CssKit
 		{
 			var style = new CssRulesetItem();
 			string elementClass = element.GetAttributeString("class");
-			foreach (CssRulesetItem rule in Rulesets.Where(r => r.PrimarySelector.PrimarySelector.Matches(element.Name, elementClass))
+			foreach (CssRulesetItem rule in Rulesets.Where(r => r.PrimarySelector.Matches(element.Name, elementClass))
 				         .OrderBy(r => r.PrimarySelector.PrimarySelector.PrimaryClass == null ? 0 : 1))
 				style.Set(rule);
 			return style;
