@@ -102,6 +102,8 @@ namespace TELTATRO.CatapultMsWordImportKit
 			// Remove stale styles
 			RemoveStaleStylesFromStyleSheet(currentCss, metaTag);
 
+			// The tag added above is left in place when another document's styles followed the stale ones
+			currentCss.Items.Remove(metaTag);
 			currentCss.Items.Add(metaTag);
 
 			if (importCss?.Items?.Count > 0)
