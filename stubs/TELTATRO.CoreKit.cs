@@ -211,8 +211,7 @@ namespace TELTATRO.CoreKit
 
 		public IUrl ToRelative(IUrl baseFolder)
 		{
-			string from = baseFolder.ToFolderPath().TrimEnd('/').Split('/').Length > 0 ? baseFolder.ToFolderPath() : string.Empty;
-			string[] fromParts = from.TrimEnd('/').Split('/');
+			string[] fromParts = baseFolder.ToFolderPath().TrimEnd('/').Split('/');
 			string[] toParts = mPath.Split('/');
 			int common = 0;
 			while (common < fromParts.Length && common < toParts.Length - 1 && fromParts[common] == toParts[common])

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using TELTATRO.CoreKit;
+using TELTATRO.HtmlKit;
 
 namespace TELTATRO.XmlKit
 {
@@ -374,13 +375,11 @@ namespace TELTATRO.XmlKit
 				doc.Save(writer);
 		}
 
-		static readonly HashSet<string> VoidElements = new HashSet<string> { "br", "img", "hr", "col", "meta", "link", "input", "area", "base", "param" };
-
 		/// <summary>Saves the document as XHTML: empty elements other than the void ones keep an end tag.</summary>
 		public static void SaveAsXhtml(XmlDocument doc, IUrl url)
 		{
 			foreach (XmlElement element in doc.SelectNodes("//*").Cast<XmlElement>().ToList())
-				if (!element.HasChildNodes && !VoidElements.Contains(element.LocalName))
+				if (!element.HasChildNodes && !HtmlElementNode.IsAtomicNode(element.LocalName))
 					element.IsEmpty = false;
 			Save(doc, url);
 		}
