@@ -1,6 +1,7 @@
 // The host's part of a Word import, as Catapult does it: load the import file, open or
 // create its project, have "Word" save each document as WordML into a temporary file
-// (here a copy of the WordML file), run the importer and print what it did.
+// (here a copy of the WordML file), run the importer, copy what it wrote into its temporary
+// project into the project and print what it did.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -50,13 +51,14 @@ namespace TELTATRO.CatapultMsWordImportKit.Example
 
 				importer.AssureMappedParagraphStyles(importFile);
 				bool ok = await importer.ImportAsync();
+				CopyIntoProject(importer, project);
 
 				Console.WriteLine("Log:");
 				foreach (string entry in importer.ExecContext.Entries)
 					Console.WriteLine("  " + entry);
 				Console.WriteLine("Files written:");
 				foreach (IUrl url in importer.OutputUrls)
-					Console.WriteLine("  " + url.ToRelative(project.BaseUrl));
+					Console.WriteLine("  " + url.ToRelative(importer.TemporaryProject.BaseUrl));
 				return ok ? 0 : 1;
 			}
 			catch (MsWordImportException e)
@@ -68,7 +70,15 @@ namespace TELTATRO.CatapultMsWordImportKit.Example
 			{
 				importer.CleanUp();
 				Directory.Delete(temporaryFolder);
+				Directory.Delete(importer.TemporaryProject.BaseUrl.ToFileSystemPath(), true);
 			}
+		}
+
+		/// <summary>Copies each file the importer wrote into its temporary project to the same place in the project.</summary>
+		public static void CopyIntoProject(MsWordImporter importer, CatapultProject project)
+		{
+			foreach (IUrl url in importer.OutputUrls)
+				FileSystem.Shared.CopyFile(url, new Url(project.BaseUrl, url.ToRelativeFileNameAndExtension(importer.TemporaryProject.BaseUrl)));
 		}
 	}
 }

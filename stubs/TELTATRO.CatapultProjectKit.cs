@@ -1,8 +1,9 @@
 // Stand-in for TELTATRO.CatapultProjectKit, the part of Catapult (the host program) that
 // importers run in; Catapult itself is not rebuilt. A project is a folder with a project file
 // and Content (topics, Resources/Stylesheets, TableStyles, MasterPages, PageLayouts, Images)
-// and Project/TOCs folders. The importer base gives an importer its project (its temporary
-// project is the project itself here), the output lists, progress and a log.
+// and Project/TOCs folders. The importer base gives an importer its project and a temporary
+// project (a new, empty folder of its own with the project's layout) to write into, the output
+// lists, progress and a log; the host copies the output into the project afterwards.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -211,11 +212,11 @@ namespace TELTATRO.CatapultProjectKit
 		int mProgress;
 		int mProgressMax;
 
-		/// <summary>Hands the importer its project; the project's read-only files may not be overwritten.</summary>
+		/// <summary>Hands the importer its project and a new, empty temporary project to write into; the project's read-only files may not be overwritten.</summary>
 		public void Initialize(CatapultProject project)
 		{
 			mProject = project;
-			mTemporaryProject = project;
+			mTemporaryProject = CatapultProject.Create(new Url(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/"), project.ProjectFile.GetFileName());
 			mNonOverwritableFiles = Directory.GetFiles(project.BaseUrl.ToFileSystemPath(), "*", SearchOption.AllDirectories)
 				.Where(f => new FileInfo(f).IsReadOnly)
 				.Select(f => new Url(f).ToRelativeFileNameAndExtension(project.BaseUrl)).ToList();

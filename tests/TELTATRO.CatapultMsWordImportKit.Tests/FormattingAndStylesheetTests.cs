@@ -104,7 +104,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				Assert.Equal("20pt", Css(run, "Import.css").FindRule("h1", "Heading_1").LookupString("font-size"));
 				Assert.DoesNotContain("16pt", text);
 				Assert.False(File.Exists(run.PathOf("Content/Resources/Stylesheets/Again.css")));
-				Assert.Equal("Resources/Stylesheets/Import.css", run.Load("Content/Setup2.htm").SelectSingleNode("//head/link/@href").Value);
+				Assert.Equal("Resources/Stylesheets/Import.css", run.Load("Content/Setup.htm").SelectSingleNode("//head/link/@href").Value);
 			}
 		}
 
@@ -137,7 +137,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				Assert.True(run.Run(false));
 				Assert.Equal(master, run.Text("Content/Resources/Stylesheets/Import.css"));
 				Assert.NotNull(Css(run, "Import1.css").FindRule("h1", "Heading_1"));
-				Assert.Contains("Resources/Stylesheets/Import1.css", run.Text("Content/Setup1.htm"));
+				Assert.Contains("Resources/Stylesheets/Import1.css", run.Text("Content/Setup.htm"));
 			}
 		}
 	}

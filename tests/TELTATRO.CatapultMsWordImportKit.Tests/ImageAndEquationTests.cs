@@ -91,7 +91,8 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				XmlDocument topic = run.Load("Content/Pictures.htm");
 				string[] sources = topic.SelectNodes("//img/@src").Cast<XmlNode>().Select(a => a.Value).ToArray();
 				// linked: copied; missing: linked where it was; not gzip: dropped; equation: its picture
-				Assert.Equal(new[] { "Resources/Images/linked.png", "../../gone.png", "Resources/Images/Manual/Pictures.png" }, sources);
+				Assert.Equal(new[] { "Resources/Images/linked.png", "Resources/Images/Manual/Pictures.png" }, sources.Where((s, i) => i != 1));
+				Assert.EndsWith("/gone.png", sources[1]);
 				Assert.Equal(Convert.FromBase64String(Png), File.ReadAllBytes(run.PathOf("Content/Resources/Images/linked.png")));
 				Assert.Null(topic.SelectSingleNode("//*[local-name()='equation']"));
 

@@ -71,7 +71,9 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 			Prepare(newProject);
 			Importer.AssureMappedParagraphStyles(ImportFile);
 			bool ok = Importer.ImportAsync().Result;
+			Example.Program.CopyIntoProject(Importer, Project);
 			Importer.CleanUp();
+			Directory.Delete(Importer.TemporaryProject.BaseUrl.ToFileSystemPath(), true);
 			return ok;
 		}
 
@@ -94,6 +96,9 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 
 		public void Dispose()
 		{
+			string temporaryProject = Importer?.TemporaryProject.BaseUrl.ToFileSystemPath();
+			if (Directory.Exists(temporaryProject))
+				Directory.Delete(temporaryProject, true);
 			foreach (string file in Directory.GetFiles(Folder, "*", SearchOption.AllDirectories))
 				File.SetAttributes(file, FileAttributes.Normal);
 			Directory.Delete(Folder, true);

@@ -31,6 +31,19 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 		}
 
 		[Fact]
+		public void ReimportReplacesTheTopicInsteadOfNumberingACopy()
+		{
+			using (var run = new ImportRun("Manual", ImportRun.Document(ImportRun.Para("Overview", "Heading1"))))
+			{
+				Assert.True(run.Run());
+				Assert.True(run.Run(false));
+
+				Assert.Equal(new[] { "Overview.htm" }, Directory.GetFiles(run.PathOf("Content"), "*.htm").Select(Path.GetFileName));
+				Assert.Equal("/Content/Overview.htm", run.Load("Project/TOCs/Import.fltoc").SelectSingleNode("//TocEntry/@Link").Value);
+			}
+		}
+
+		[Fact]
 		public void ImportWithoutProjectFails()
 		{
 			using (var run = new ImportRun("Manual", ImportRun.Document(ImportRun.Para("Text"))))
