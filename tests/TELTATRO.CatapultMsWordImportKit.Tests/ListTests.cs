@@ -69,9 +69,12 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				lists += Def(n, Level(0, formats[n], "%1.")) + List(n + 1, n);
 				items += Item("item", 0, n + 1, texts[n]) + ImportRun.Para("text");
 			}
+			// Nested labels as Word writes them: the nested lists start at their own number, not at 11 or 21.
+			lists += Def(5, Level(0, 0, "%1.") + Level(1, 0, "%1.%2.")) + List(6, 5);
+			items += Item("Prepare", 0, 6, "1.") + Item("Unpack", 1, 6, "1.1.") + Item("Check", 1, 6, "1.2.") + Item("Install", 0, 6, "2.") + Item("Connect", 1, 6, "2.1.");
 			XmlNode body = Import(lists, items);
 
-			Assert.Equal(new[] { "7", "3", "3", "4", "14" }, Starts(body));
+			Assert.Equal(new[] { "7", "3", "3", "4", "14", "1", "1", "1" }, Starts(body));
 			Assert.Null(body.SelectSingleNode("//span"));
 		}
 

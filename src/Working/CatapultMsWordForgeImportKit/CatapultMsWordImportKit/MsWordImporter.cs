@@ -866,10 +866,12 @@ namespace TELTATRO.CatapultMsWordImportKit
 
       //Strip non alpha/digit from the back, this removes periods for custom lists. eg. I. --> I
       StringBuilder builder = new StringBuilder();
-      for (int n = 0; n < str.Length; n++)
+      for (int n = str.Length - 1; n >= 0; n--)
       {
         if (Char.IsLetterOrDigit(str[n]))
-          builder.Append(str[n]);
+          builder.Insert(0, str[n]);
+        else if (builder.Length > 0)
+          break;
       }
 
       str = builder.ToString();
