@@ -350,10 +350,14 @@ namespace TELTATRO.CatapultMsWordImportKit
 					XmlNode tempNodeToAdd = tempListStack.Peek().mListNode;
 					if (push == tempNodeToAdd)
 					{
-						blockParent.AppendChild(tempNodeToAdd);
+						(blockParent.Name == "ol" || blockParent.Name == "ul" ? blockParent.LastChild : blockParent).AppendChild(tempNodeToAdd);
 						mBlockStack.Push(tempNodeToAdd);
-						if (tempNodeToAdd.LastChild != null)
-							mBlockStack.Push(tempNodeToAdd.LastChild);
+						if (mListItemStack.Count > 0)
+						{
+							ListInfo item = mListItemStack.Pop();
+							item.mListNode = tempNodeToAdd.LastChild;
+							mListItemStack.Push(item);
+						}
 						mListStack.Push(tempListStack.Pop());
 						continue;
 					}
@@ -363,7 +367,6 @@ namespace TELTATRO.CatapultMsWordImportKit
 					XmlNode container = inList2.ParentNode;
 					if (container != null && container.Name == "body")
 					{
-						mBlockStack.Pop();
 						mBlockStack.Pop();
 					}
 					mBlockStack.Push(push);

@@ -78,6 +78,33 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 			Assert.Null(body.SelectSingleNode("//span"));
 		}
 
+		[Fact]
+		public void SplitInsideAListContinuesItAndLeavesWhatFollowsOutside()
+		{
+			string lists = Bullets(0) + Def(1, Level(0, 0, "%1.")) + List(1, 0) + List(2, 1);
+			string table = "<w:tbl><w:tblGrid><w:gridCol w:w=\"2000\"/></w:tblGrid><w:tr><w:tc><w:p><w:r><w:t>Cell</w:t></w:r></w:p></w:tc></w:tr></w:tbl>";
+			string body = ImportRun.Para("Lists", "Heading1") + ImportRun.Para("Check:") + Item("A computer", 0, 1, "·") + Item("8 GB is better", 1, 1, "o") +
+			              "<w:p><w:pPr><w:ind w:left=\"1440\"/></w:pPr><w:r><w:t>or more</w:t></w:r></w:p>" + Item("A connection", 0, 1, "·") + ImportRun.Para("Then:") +
+			              Item("Download it", 0, 2, "1.") + Item("Run it", 0, 2, "2.") + ImportRun.Para("Reference", "Heading1") + table + ImportRun.Para("Done.");
+			using (var run = new ImportRun("Manual", ImportRun.Document(body, ImportRun.Styles, "<w:lists>" + lists + "</w:lists>")))
+			{
+				run.ImportFile.UseMinCharLimit = false;
+				run.ImportFile.MaxCharLimit = 20;
+				Assert.True(run.Run());
+
+				string[] topics = run.Load("Project/TOCs/Import.fltoc").SelectNodes("//TocEntry/@Link").Cast<XmlNode>()
+					.Select(link => Shape(run.Load(link.Value.TrimStart('/')).SelectSingleNode("//body"))).ToArray();
+				// Each topic goes on with the list it starts in (its last item emptied, so the numbering goes on); what follows a list stays after it.
+				Assert.Equal(new[]
+				{
+					"h1'Lists' p'Check:' ul(li(p'A computer'))",
+					"ul(li(ul(li(p'8 GB is better' p'or more'))))",
+					"ul(li(ul(li())) li(p'A connection')) p'Then:' ol(li(p'Download it'))",
+					"ol(li() li(p'Run it')) h1'Reference' table'' p'Done.'"
+				}, topics);
+			}
+		}
+
 		#region Helpers
 
 		static string Bullets(int id)
