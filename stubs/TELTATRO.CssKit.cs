@@ -28,19 +28,14 @@ namespace TELTATRO.CssKit
 		public abstract CssItem Clone();
 	}
 
-	public class CssCommentItem : CssItem
+	/// <summary>An item kept as written.</summary>
+	public abstract class CssSourceItem : CssItem
 	{
-		/// <summary>The whole comment, with its /* and */.</summary>
 		public string Source { get; set; }
 
 		public override string ToFlatString()
 		{
 			return Source;
-		}
-
-		public override CssItem Clone()
-		{
-			return new CssCommentItem { Source = Source };
 		}
 
 		public override string ToString()
@@ -49,24 +44,21 @@ namespace TELTATRO.CssKit
 		}
 	}
 
-	/// <summary>An at-rule kept as written: a statement such as @import, or a block such as @media.</summary>
-	public class CssAtRuleItem : CssItem
+	/// <summary>A comment: its Source is the whole comment, with its /* and */.</summary>
+	public class CssCommentItem : CssSourceItem
 	{
-		public string Source { get; set; }
-
-		public override string ToFlatString()
+		public override CssItem Clone()
 		{
-			return Source;
+			return new CssCommentItem { Source = Source };
 		}
+	}
 
+	/// <summary>An at-rule kept as written: a statement such as @import, or a block such as @media.</summary>
+	public class CssAtRuleItem : CssSourceItem
+	{
 		public override CssItem Clone()
 		{
 			return new CssAtRuleItem { Source = Source };
-		}
-
-		public override string ToString()
-		{
-			return Source;
 		}
 	}
 
