@@ -24,6 +24,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 			string body = ImportRun.Para("Start", "Heading1") +
 			              "<w:p><w:r><w:t>Visit</w:t></w:r>" + Field("XE \"Visiting\"", "") + "<w:hlink w:dest=\"https://example.org/\" w:screenTip=\"The site\"><w:r><w:t>the site</w:t></w:r></w:hlink>" +
 			              "<w:r><w:sym w:font=\"Symbol\" w:char=\"F061\"/></w:r><w:r><w:tab wx:wTab=\"360\"/><w:t>tabbed</w:t></w:r></w:p>" +
+			              "<w:p><w:r><w:t>Go</w:t></w:r><w:r><w:rPr><w:b/><wx:sym wx:font=\"Wingdings\" wx:char=\"F0E0\"/></w:rPr><w:sym w:font=\"Wingdings\" w:char=\"F0E0\"/></w:r><w:r><w:t>on</w:t></w:r></w:p>" +
 			              "<w:p><w:r><w:pict><v:shape style=\"width:180pt;height:36pt\"><v:textbox><w:txbxContent>" + ImportRun.Para("Boxed") + "</w:txbxContent></v:textbox></v:shape></w:pict></w:r></w:p>" +
 			              "<wx:pBdrGroup><wx:borders><wx:top wx:val=\"solid\" wx:bdrwidth=\"10\" wx:color=\"auto\"/></wx:borders>" + ImportRun.Para("Framed") + ImportRun.Para("Twice") + "</wx:pBdrGroup>" +
 			              "<w:p><w:pPr><w:pStyle w:val=\"IndexHeading\"/></w:pPr>" + Field("INDEX \\c \"2\"", "I").Replace("<w:r><w:fldChar w:fldCharType=\"end\"/></w:r>", "") + "</w:p>" +
@@ -42,6 +43,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				Assert.Equal("The site", para.SelectSingleNode("a[@href='https://example.org/']/@title").Value);
 				Assert.Equal("a", para.SelectSingleNode("span[@style='font-family: Symbol;']").InnerText);
 				Assert.EndsWith("\u00a0\u00a0\u00a0\u00a0tabbed", para.InnerText);
+				Assert.Equal("on", topic.SelectSingleNode("//body/p[starts-with(., 'Go')]").LastChild.Value); // not inside the bold symbol's span
 				Assert.Contains("width: 180pt;", topic.SelectSingleNode("//div[p='Boxed']/@style").Value);
 				Assert.Contains("border-top-style: solid;", topic.SelectSingleNode("//div[p='Framed' and p='Twice']/@style").Value);
 				Assert.NotNull(topic.SelectSingleNode("//T:indexProxy", ns));

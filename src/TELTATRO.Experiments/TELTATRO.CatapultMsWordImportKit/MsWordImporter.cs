@@ -406,9 +406,9 @@ namespace TELTATRO.CatapultMsWordImportKit
                 XmlNode symbolFont = XmlNodeWrapper.LookupDecendant(node, "wx:font");
                 if (symbolFont != null) XmlNodeWrapper.SetAttribute(symChild, "style", string.Format("font-family: {0}", XmlNodeWrapper.GetAttributeString(symbolFont, "wx:val", null, true, null, true)));
 
-                // Impossible to have already created a span since wx:sym elements can only be the only child
-                // ...so only pop if the span was created by the decedent check above.
-                if (GetRunSiblingCount(node) > 0) mBlockStack.Pop();
+                // Pop the symbol span, and the run's span when the check above created one.
+                mBlockStack.Pop();
+                if (createSpan) mBlockStack.Pop();
 
                 // The run is handled so we can go no further.
                 return;
