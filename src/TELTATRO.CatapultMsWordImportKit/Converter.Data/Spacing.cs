@@ -32,7 +32,10 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
                 After = new Value(double.Parse(after.Value) / 20, Unit.Pt);
 
             XmlNode line = node.Attributes[MsWordTagAttributes.LINE];
-            if (line != null)
+            XmlNode lineRule = node.Attributes[MsWordTagAttributes.LINE_RULE];
+            if (line != null && lineRule != null && lineRule.Value == "auto")
+                Line = new Value(double.Parse(line.Value) / 240, Unit.Em); // the auto rule counts 240ths of a line
+            else if (line != null)
                 Line = new Value(double.Parse(line.Value) / 20, Unit.Pt);
         }
 

@@ -89,6 +89,11 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
         public static string LINE = WORD_ATTRIBUTE_NAMESPACE + ":line";
 
         /// <summary>
+        /// The LINE_RULE variable.
+        /// </summary>
+        public static string LINE_RULE = WORD_ATTRIBUTE_NAMESPACE + ":line-rule";
+
+        /// <summary>
         /// The STYLE_ID variable.
         /// </summary>
         public static string STYLE_ID = WORD_ATTRIBUTE_NAMESPACE + ":styleId";

@@ -85,9 +85,16 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
 
                     if (para.HasContent)
                     {
+                        // the runs of a paragraph share its line: count it once, and once more after each line break
+                        bool lineCounted = false;
                         foreach (Data.TextRun run in para.TextRuns)
                         {
-                            if (para.Properties != null && para.Properties.Spacing != null && para.Properties.Spacing.Line != null)
+                            if (lineCounted && !run.IsLineBreak)
+                                continue;
+                            Value lineStart = val;
+                            Value spacingLine = para.Properties != null && para.Properties.Spacing != null ? para.Properties.Spacing.Line : null;
+
+                            if (spacingLine != null && spacingLine.Unit != Unit.Em)
                             {
                                 val += para.Properties.Spacing.Line;
                             }
@@ -105,6 +112,11 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
                             {
                                 val += new Value(12, Unit.Points);
                             }
+
+                            // a line spacing in lines (auto rule) is that many of the line just counted
+                            if (spacingLine != null && spacingLine.Unit == Unit.Em)
+                                val = lineStart + new Value((val - lineStart).ToPoints() * spacingLine.NumberValue, Unit.Points);
+                            lineCounted = lineCounted || (val > lineStart && !run.IsLineBreak);
                         }
                     }
                 }
@@ -135,6 +147,10 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
                 if (style.ParagraphProperties.Spacing != null && style.ParagraphProperties.Spacing.Line != null)
                 {
                     val = style.ParagraphProperties.Spacing.Line.DeepCopy();
+
+                    // a line spacing in lines (auto rule) is that many of the based-on style's lines, or of 12pt
+                    if (val.Unit == Unit.Em)
+                        val = new Value(val.NumberValue * ((style.BasedOn != null ? FindLineSizeForStyle(style.BasedOn) : null) ?? new Value(12, Unit.Points)).ToPoints(), Unit.Points);
                 }
                 else if (style.ParagraphProperties.Spacing == null || style.ParagraphProperties.Spacing.Line == null)
                 {
