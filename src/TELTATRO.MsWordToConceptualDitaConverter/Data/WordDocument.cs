@@ -87,12 +87,12 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
                     {
                         // the runs of a paragraph share its line: count it once, and once more after each line break
                         bool lineCounted = false;
+                        Value spacingLine = para.Properties != null && para.Properties.Spacing != null ? para.Properties.Spacing.Line : null;
                         foreach (Data.TextRun run in para.TextRuns)
                         {
                             if (lineCounted && !run.IsLineBreak)
                                 continue;
                             Value lineStart = val;
-                            Value spacingLine = para.Properties != null && para.Properties.Spacing != null ? para.Properties.Spacing.Line : null;
 
                             if (spacingLine != null && spacingLine.Unit != Unit.Em)
                             {
