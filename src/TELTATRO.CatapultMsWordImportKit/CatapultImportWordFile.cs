@@ -440,11 +440,11 @@ namespace TELTATRO.CatapultMsWordImportKit
       XmlNode n = ParagraphStylesRoot;
       mParagraphStyleMap = new Dictionary<string, KeyValuePair<string, string>>();
       if (n != null) {
-        foreach (XmlNode photoNode in n.ChildNodes) {
-          if (photoNode.Name == "Map") {
-            string fromw = photoNode.GetAttributeString("From", null);
-            string tow = photoNode.GetAttributeString("To", null);
-            mParagraphStyleMap[fromw] = new KeyValuePair<string, string>(tow, photoNode.GetAttributeString("Type", null));
+        foreach (XmlNode mapNode in n.ChildNodes) {
+          if (mapNode.Name == "Map") {
+            string fromStyle = mapNode.GetAttributeString("From", null);
+            string toStyle = mapNode.GetAttributeString("To", null);
+            mParagraphStyleMap[fromStyle] = new KeyValuePair<string, string>(toStyle, mapNode.GetAttributeString("Type", null));
           }
         }
       }
@@ -452,11 +452,11 @@ namespace TELTATRO.CatapultMsWordImportKit
       n = CharacterStylesRoot;      
       mCharacterStyleMap = new Dictionary<string, KeyValuePair<string, string>> ();
       if (n != null) {
-        foreach (XmlNode photoNode in n.ChildNodes) {
-          if (photoNode.Name == "Map") {
-            string fromw = photoNode.GetAttributeString("From", null);
-            string tow = photoNode.GetAttributeString("To", null);
-            mCharacterStyleMap[fromw] = new KeyValuePair<string, string>(tow, photoNode.GetAttributeString("Type", null));
+        foreach (XmlNode mapNode in n.ChildNodes) {
+          if (mapNode.Name == "Map") {
+            string fromStyle = mapNode.GetAttributeString("From", null);
+            string toStyle = mapNode.GetAttributeString("To", null);
+            mCharacterStyleMap[fromStyle] = new KeyValuePair<string, string>(toStyle, mapNode.GetAttributeString("Type", null));
           }
         }
       }

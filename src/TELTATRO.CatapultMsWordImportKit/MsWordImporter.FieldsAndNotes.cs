@@ -18,7 +18,7 @@ using TELTATRO.MsWordKit;
 namespace TELTATRO.CatapultMsWordImportKit
 {
 	/// <summary>
-	/// An importer for importing a Word (mWordDocument)-created XML file
+	/// An importer for importing a Word-created XML file
 	/// into a Flare project.
 	/// </summary>
 	/// <remarks>
@@ -178,8 +178,8 @@ namespace TELTATRO.CatapultMsWordImportKit
 									cssText = buildStyle(cssText, "color", "#" + val);
 									break;
 								case "w:sz":
-									string base2Size = (uint.Parse(val) / 2).ToString();
-									cssText = buildStyle(cssText, "font-size", base2Size + "pt");
+									string pointSize = (uint.Parse(val) / 2).ToString();
+									cssText = buildStyle(cssText, "font-size", pointSize + "pt");
 									break;
 							}
 						}

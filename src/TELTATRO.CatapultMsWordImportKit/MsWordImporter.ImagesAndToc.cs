@@ -33,7 +33,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 				//   </v:shape>
 				// </w:pict>
 
-			XmlNode XmlNode = null;
+			XmlNode element = null;
 
 			XmlNode shapeNode = pict.LookupChild( "v:shape" );
 			if ( shapeNode == null )
@@ -83,10 +83,10 @@ namespace TELTATRO.CatapultMsWordImportKit
 				XmlNode ancestor = pict.ParentNode.LookupAncestor( "hlink" );
 				if ( ancestor != null )
 				{
-					XmlNode = XmlDocumentWrapper.CreateElement( mTargetDoc, "object" );
+					element = XmlDocumentWrapper.CreateElement( mTargetDoc, "object" );
 
 					Url videoSource = new Url( ancestor.GetAttribute( "w:dest", true, null ).Value );
-					XmlNode.SetAttribute( "src", videoSource );
+					element.SetAttribute( "src", videoSource );
 
 					string style = shapeNode.GetAttribute( "style", true, null ).Value;
 					if ( ! String.IsNullOrEmpty( style ) )
@@ -105,7 +105,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 						if ( ! String.IsNullOrEmpty( style ) )
 						{
-							XmlNode.SetAttribute( "style", style );
+							element.SetAttribute( "style", style );
 						}
 					}
 					if ( mFieldStack.Count > 0 )
@@ -113,7 +113,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 						target = mFieldStack.Peek();
 					}
 
-					target.AppendChild( XmlNode );
+					target.AppendChild( element );
 
 						// no need to continue if this is not a video
 					if ( shapeNode.GetAttribute( "v:gfxdata", true, null ) == null )
@@ -168,18 +168,18 @@ namespace TELTATRO.CatapultMsWordImportKit
 			else
 			{
 					// find the node with the base64 encoded image
-				XmlNode imageDataNode2;
-				imageDataNode2 = pict.LookupChild( "w:binData" );
-				if ( imageDataNode2 == null )
+				XmlNode binDataNode;
+				binDataNode = pict.LookupChild( "w:binData" );
+				if ( binDataNode == null )
 				{
 						// no luck, let's search in the document for it
-					imageDataNode2 = LookupBinDataNode( imageName );
+					binDataNode = LookupBinDataNode( imageName );
 				}
 
 					// don't need the image if we're going to use it as an inline equation
 				if ( ! isEquation || ! ParseEquation( shapeNode ) )
 				{
-					if ( imageDataNode2 != null )
+					if ( binDataNode != null )
 					{
 						isEquation = false; // ehh, not really an equation
 
@@ -188,7 +188,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 						imageTargetUrl = GetUniqueFilename(imageTargetUrl);
 						imageTargetUrl = FileSystem.Shared.GenerateUniqueUrl(imageTargetUrl);
 
-						byte[] bytes = Convert.FromBase64String( imageDataNode2.InnerText );
+						byte[] bytes = Convert.FromBase64String( binDataNode.InnerText );
 						FileSystem.Shared.WriteToDisk( bytes, imageTargetUrl );
 
 						imageOutputUrl = imageTargetUrl;
@@ -217,13 +217,13 @@ namespace TELTATRO.CatapultMsWordImportKit
 						   }
 						   catch (Exception ex)
 						   {
-							   LogEntry x = new LogEntry();
+							   LogEntry logEntry = new LogEntry();
 							   
-							   x.ErrorID = 150014;
-							   x.Subsystem = S.Get(12, "Image Conversion");
-							   x.Message = string.Format( S.Get(32, "Failed to convert image: \"{0}\", {1}"), fileUrl.GetFileNameAndExtension(), ex.Message );
+							   logEntry.ErrorID = 150014;
+							   logEntry.Subsystem = S.Get(12, "Image Conversion");
+							   logEntry.Message = string.Format( S.Get(32, "Failed to convert image: \"{0}\", {1}"), fileUrl.GetFileNameAndExtension(), ex.Message );
 
-							   ExecContext.LogException( x );
+							   ExecContext.LogException(logEntry);
 							   return;
 						   }
 						   finally
@@ -244,12 +244,12 @@ namespace TELTATRO.CatapultMsWordImportKit
 						   }
 						   catch (Exception ex1)
 						   {
-							   LogEntry x = new LogEntry();
+							   LogEntry logEntry = new LogEntry();
 
-							   x.ErrorID = 150014;
-							   x.Subsystem = S.Get(12, "Image Conversion");
-							   x.Message = string.Format( S.Get(32, "Failed to convert image: \"{0}\", {1}"), fileUrl.GetFileNameAndExtension(), ex1.Message);
-							   ExecContext.LogException(x);
+							   logEntry.ErrorID = 150014;
+							   logEntry.Subsystem = S.Get(12, "Image Conversion");
+							   logEntry.Message = string.Format( S.Get(32, "Failed to convert image: \"{0}\", {1}"), fileUrl.GetFileNameAndExtension(), ex1.Message);
+							   ExecContext.LogException(logEntry);
 
 							   return;
 						   }
@@ -299,20 +299,20 @@ namespace TELTATRO.CatapultMsWordImportKit
 					// Not enough information to convert to Mathml
 
 					// create an IMG element
-				XmlNode = XmlDocumentWrapper.CreateElement( mTargetDoc, "img" );
+				element = XmlDocumentWrapper.CreateElement( mTargetDoc, "img" );
 				
 				if ( mFieldStack.Count > 0 )
 				{
 					target = mFieldStack.Peek();
 				}
 
-				target.AppendChild( XmlNode );
+				target.AppendChild( element );
 			}
 
 				// copy style over
-			string style2 = shapeNode.GetAttributeString( "style", null, true, null );
+			string shapeStyle = shapeNode.GetAttributeString( "style", null, true, null );
 			CssRulesetItem ruleset = new CssRulesetItem();
-			ruleset.Parse( style2 );
+			ruleset.Parse( shapeStyle );
 			ruleset.Set( "position", null, null );
 			string styleValue = ruleset.LookupString( "margin-left", false );
 			if ( styleValue != null )
@@ -364,11 +364,11 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 			if ( ! isEquation )
 			{
-				XmlNode.SetAttribute( "src", imageOutputUrl.ToRelative( mTargetUrl.ToFolder() ) );
+				element.SetAttribute( "src", imageOutputUrl.ToRelative( mTargetUrl.ToFolder() ) );
 
 				if ( ! string.IsNullOrEmpty( ruleset.ToString() ) )
 				{
-					XmlNode.SetAttribute( "style", ruleset.ToString() );
+					element.SetAttribute( "style", ruleset.ToString() );
 				}
 
 				if ( shapeNode.LookupChild( "w10:wrap" ) != null )
@@ -400,13 +400,13 @@ namespace TELTATRO.CatapultMsWordImportKit
 					}
 
 					if (!string.IsNullOrEmpty(imageTitle))
-						XmlNode.SetAttribute("alt", imageTitle);
+						element.SetAttribute("alt", imageTitle);
 
 					if (!string.IsNullOrEmpty(imageDescription))
-						XmlNode.SetAttribute("title", imageDescription);
+						element.SetAttribute("title", imageDescription);
 
 					if (string.IsNullOrEmpty(imageTitle) && string.IsNullOrEmpty(imageDescription) && !string.IsNullOrEmpty(imageAlt))
-						XmlNode.SetAttribute("alt", imageAlt);
+						element.SetAttribute("alt", imageAlt);
 				}
 			}
 

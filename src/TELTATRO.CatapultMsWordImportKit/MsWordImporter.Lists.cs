@@ -171,11 +171,11 @@ namespace TELTATRO.CatapultMsWordImportKit
         // will remain 0 and not change the left margin of the list.
         if (mListStack.Count > 0)
         {
-          XmlNode mPr = mListStack.Peek().mWordListPr;
-          XmlNode level = mPr.LookupChild("w:ilvl");
+          XmlNode parentListPr = mListStack.Peek().mWordListPr;
+          XmlNode level = parentListPr.LookupChild("w:ilvl");
           if (level != null)
           {
-            XmlNode ilfo = mPr.LookupChild("w:ilfo");
+            XmlNode ilfo = parentListPr.LookupChild("w:ilfo");
             if (ilfo != null)
             {
               XmlNode parentLvl = null;
@@ -395,7 +395,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
       if (!string.IsNullOrEmpty(styleName))
       {
-        XmlNode style = GetStyleDefintion(styleName);
+        XmlNode style = GetStyleDefinition(styleName);
         if (style != null)
         {
           XmlNode indents = style.LookupDecendant("w:ind");
@@ -446,8 +446,8 @@ namespace TELTATRO.CatapultMsWordImportKit
       if (mListStack.Count == 0)
         return false;
 
-      int ilfo;
-      int? topListilfo = null;
+      int ilvlVal;
+      int? topListIlfoVal = null;
       int? ilfoVal = null;
 
       ListInfo topListInfo  = mListStack.Peek();
@@ -458,18 +458,18 @@ namespace TELTATRO.CatapultMsWordImportKit
 
       int topListIlvlVal = topListIlvl.GetAttributeInt("w:val", 0);
       if (topListIlfo != null)
-        topListilfo = topListIlfo.GetAttributeInt("w:val", 0);
+        topListIlfoVal = topListIlfo.GetAttributeInt("w:val", 0);
 
       // Get new list information.
       XmlNode ilvl = listPr.LookupChild("w:ilvl");
       XmlNode ilfoNode = listPr.LookupChild("w:ilfo");
 
-      ilfo  = ilvl.GetAttributeInt("w:val", 0);
+      ilvlVal  = ilvl.GetAttributeInt("w:val", 0);
       if (ilfoNode != null)
         ilfoVal = ilfoNode.GetAttributeInt("w:val", 0);
 
       // Compare for top list to new list.
-      if (topListIlvlVal == ilfo && topListilfo == ilfoVal)
+      if (topListIlvlVal == ilvlVal && topListIlfoVal == ilfoVal)
         return true;
 
       return false;

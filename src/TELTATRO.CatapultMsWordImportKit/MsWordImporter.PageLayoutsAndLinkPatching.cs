@@ -215,17 +215,17 @@ namespace TELTATRO.CatapultMsWordImportKit {
       PageMargin pageMargins = wordDoc.GetPageMarginForSection(section);
 
       Value frameWidth = pageSize.Width - pageMargins.Left - pageMargins.Right;
-      Value frameHeigth = wordDoc.GetContentHeight(hf.Type, hf.PageType, section);
+      Value frameHeight = wordDoc.GetContentHeight(hf.Type, hf.PageType, section);
       Value frameBottom, frameY;
       string hfElementName;
       if ( hf.Type == HeaderFooter.HeaderFooterType.HEADER ) {
-        frameBottom = (pageSize.Height - pageMargins.Bottom - (pageMargins.Header + frameHeigth));
+        frameBottom = (pageSize.Height - pageMargins.Bottom - (pageMargins.Header + frameHeight));
         frameY = pageMargins.Header - pageMargins.Top;
         hfElementName = MsWordTags.HEADER;
       }
       else {
         frameBottom = pageMargins.Footer - pageMargins.Bottom;
-        frameY = pageSize.Height - pageMargins.Top - pageMargins.Footer - frameHeigth;
+        frameY = pageSize.Height - pageMargins.Top - pageMargins.Footer - frameHeight;
         hfElementName = MsWordTags.FOOTER;
       }
 
@@ -235,7 +235,7 @@ namespace TELTATRO.CatapultMsWordImportKit {
       XmlElement body = XmlDocumentWrapper.CreateElement(doc, "xhtml:body", "http://www.w3.org/1999/xhtml");
 
       frame.SetAttribute(CatapultPageLayoutFile.XmlAttributes.FRAME_FLOW, hf.Type.ToString().ToLower());
-      frame.SetAttribute(CatapultPageLayoutFile.XmlAttributes.FRAME_HEIGHT, frameHeigth.ToString());
+      frame.SetAttribute(CatapultPageLayoutFile.XmlAttributes.FRAME_HEIGHT, frameHeight.ToString());
       frame.SetAttribute(CatapultPageLayoutFile.XmlAttributes.FRAME_X, "0in");
       frame.SetAttribute(CatapultPageLayoutFile.XmlAttributes.FRAME_Y, frameY.ToString());
       frame.SetAttribute(CatapultPageLayoutFile.XmlAttributes.FRAME_COLUMNCOUNT, "1");

@@ -601,21 +601,21 @@ namespace TELTATRO.CatapultMsWordImportKit
 				}
 			}
 
-			XmlNode mhn = null;
+			XmlNode linkNode = null;
 			XmlNode parentNode = mBlockStack.Peek();
 			if (parentNode.Name == "a")
-				mhn = parentNode;
+				linkNode = parentNode;
 			else
 			{
-				mhn = XmlDocumentWrapper.CreateElement(mTargetDoc, "a");
-				parentNode.AppendChild(mhn);
-				mBlockStack.Push(mhn);
+				linkNode = XmlDocumentWrapper.CreateElement(mTargetDoc, "a");
+				parentNode.AppendChild(linkNode);
+				mBlockStack.Push(linkNode);
 			}
 
 			if ((!String.IsNullOrEmpty(dest)) && String.IsNullOrEmpty(anchor))
 			{
 // allow links to external docs
-XmlNodeWrapper.SetAttribute(mhn, "href", dest);
+XmlNodeWrapper.SetAttribute(linkNode, "href", dest);
 			}
 			else
 			{
@@ -623,21 +623,21 @@ XmlNodeWrapper.SetAttribute(mhn, "href", dest);
 				if (!string.IsNullOrEmpty(dest) && !dest.StartsWith("#"))
 					href = new Url(mSourceUrl.ToFolder(), dest);
 				href.Fragment = anchor;
-				XmlNodeWrapper.SetAttribute(mhn, "href", href.ToString());
+				XmlNodeWrapper.SetAttribute(linkNode, "href", href.ToString());
 
 				// We will need to resolve the href once we have calculated the resolved name of the source doc
 				mDocsToResolve.AddUnique(mTargetUrl.ToUrl());
 			}
 
 			string screenTip = XmlNodeWrapper.GetAttributeString(hlink, "w:screenTip", null, true, null, true);
-			XmlNodeWrapper.SetAttribute(mhn, "title", screenTip);
+			XmlNodeWrapper.SetAttribute(linkNode, "title", screenTip);
 
 			foreach (XmlNode node in hlink.ChildNodes)
 			{
 				ParseNode(node);
 			}
 
-			if (((XmlNode)mBlockStack.Peek()) == mhn)
+			if (((XmlNode)mBlockStack.Peek()) == linkNode)
 				mBlockStack.Pop();
 		}
 
@@ -667,8 +667,8 @@ XmlNodeWrapper.SetAttribute(mhn, "href", dest);
 				if (!String.IsNullOrEmpty(name))
 				{
 					mBookmarks.Add(id, name);
-					XmlNode mhn = XmlDocumentWrapper.CreateElement(mTargetDoc, "a");
-					XmlNodeWrapper.SetAttribute(mhn, "name", name);
+					XmlNode bookmarkNode = XmlDocumentWrapper.CreateElement(mTargetDoc, "a");
+					XmlNodeWrapper.SetAttribute(bookmarkNode, "name", name);
 
 					XmlNode parentNode = mBlockStack.Peek();
 					if (parentNode.Name == "a" && !String.IsNullOrEmpty(XmlNodeWrapper.GetAttributeString(parentNode, "name", null, true, null, true)))
@@ -679,7 +679,7 @@ XmlNodeWrapper.SetAttribute(mhn, "href", dest);
 
 					if (parentNode.Name != "body" && parentNode.Name != "table" && parentNode.Name != "div")
 					{
-						parentNode.AppendChild(mhn);
+						parentNode.AppendChild(bookmarkNode);
 						var sourceUrl = new Url(mSourceUrl);
 						sourceUrl.Fragment = name;
 						var targetUrl = new Url(mTargetUrl);
@@ -688,7 +688,7 @@ XmlNodeWrapper.SetAttribute(mhn, "href", dest);
 					}
 					else
 					{
-						mPendingBookmarks.Push(mhn);
+						mPendingBookmarks.Push(bookmarkNode);
 					}
 				}
 			}

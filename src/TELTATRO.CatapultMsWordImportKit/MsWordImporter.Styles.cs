@@ -76,7 +76,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			}
 		}
 
-		private void SetBorderStyles(ref CssRulesetItem styles, bool lastRow, bool lastTableCell)
+		private void SetBorderStyles(ref CssRulesetItem styles, bool notLastRow, bool notLastCell)
 		{
 			string styleTop = styles.LookupString("border-top-style", false);
 			string styleLeft = styles.LookupString("border-left-style", false);
@@ -106,11 +106,11 @@ namespace TELTATRO.CatapultMsWordImportKit
 				styles.Set(mBottomBorder);
 			}
 
-			if (lastRow && mTableBorders && mInsideHBorder.Declarations.Count > 0 && string.IsNullOrEmpty(styleBottom))
+			if (notLastRow && mTableBorders && mInsideHBorder.Declarations.Count > 0 && string.IsNullOrEmpty(styleBottom))
 			{
 				styles.Set(mInsideHBorder);
 			}
-			if (lastTableCell && mTableBorders && mInsideVBorder.Declarations.Count > 0 && string.IsNullOrEmpty(styleRight))
+			if (notLastCell && mTableBorders && mInsideVBorder.Declarations.Count > 0 && string.IsNullOrEmpty(styleRight))
 			{
 				styles.Set(mInsideVBorder);
 			}
@@ -207,7 +207,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			{
 				availClassName = CurrentCss.ComputeAvailableClassName(tag, tagClass);
 				string renamedClassName;
-				if (!String.IsNullOrEmpty(tagClass) && _renamedStyles.TryGetValue(tagClass, out renamedClassName))
+				if (!String.IsNullOrEmpty(tagClass) && mRenamedStyles.TryGetValue(tagClass, out renamedClassName))
 				{
 					availClassName = renamedClassName;
 				}
@@ -216,7 +216,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 					// Create a new entry
 					if (!String.IsNullOrEmpty(tagClass))
 					{
-						_renamedStyles.Add(tagClass, availClassName);
+						mRenamedStyles.Add(tagClass, availClassName);
 					}
 					CurrentCss.AddRule(tag, availClassName).Set(styles);
 				}
@@ -282,7 +282,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 				return;
 			}
 
-			XmlNode styleNode = GetStyleDefintion(styleName);
+			XmlNode styleNode = GetStyleDefinition(styleName);
 			if (styleNode == null)
 			{
 				return;
@@ -419,7 +419,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 		/// </summary>
 		private XmlNode GetComputedStyleDefinition(string styleName)
 		{
-			XmlNode styleNode = GetStyleDefintion(styleName).CloneNode(true);
+			XmlNode styleNode = GetStyleDefinition(styleName).CloneNode(true);
 			// If it is based on another style, recursively process it
 			XmlNode basedOn = styleNode.LookupChild("w:basedOn");
 			if (basedOn != null)
@@ -487,7 +487,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			return innerProps;
 		}
 
-		private XmlNode GetStyleDefintion(string styleName)
+		private XmlNode GetStyleDefinition(string styleName)
 		{
 			mStyleRoot = AcquireStylesRoot();
 			if (mStyleRoot == null)
@@ -645,7 +645,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			{
 				return true;
 			}
-			XmlNode styleDef = GetStyleDefintion(styleId);
+			XmlNode styleDef = GetStyleDefinition(styleId);
 			return styleDef.LookupChild("w:semiHidden") != null;
 		}
 
@@ -672,7 +672,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			CssRulesetItem styles = new CssRulesetItem();
 
 			// Get current document style definition for 'p'
-			XmlNode styleNode = GetStyleDefintion("Normal");
+			XmlNode styleNode = GetStyleDefinition("Normal");
 			if (styleNode == null)
 			{
 				return;
@@ -731,7 +731,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			mDefaultLanguage = "EN-US";
 
 			// Get current document style definition for 'p'
-			XmlNode styleNode = GetStyleDefintion("Normal");
+			XmlNode styleNode = GetStyleDefinition("Normal");
 			if (styleNode != null)
 			{
 				XmlNode lang = styleNode.LookupDecendant("w:lang");

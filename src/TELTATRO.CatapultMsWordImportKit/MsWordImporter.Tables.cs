@@ -692,13 +692,13 @@ namespace TELTATRO.CatapultMsWordImportKit
                         // Table rows
                         if (tChild.Name == "w:tr")
                         {
-                            bool lastRow = !(node.ChildNodes[node.ChildNodes.Count - 1] == tChild);
+                            bool notLastRow = !(node.ChildNodes[node.ChildNodes.Count - 1] == tChild);
 
                             // Remember last state
                             bool previousState = mTableBodySetOnce;
 
                             // Parse row
-                            ParseTableRow(tChild, lastRow);
+                            ParseTableRow(tChild, notLastRow);
 
                             // Restore state
                             mTableBodySetOnce = previousState;
@@ -786,7 +786,7 @@ namespace TELTATRO.CatapultMsWordImportKit
         /// Parses an XmlNode and creates a table cell in the target Xml document.
         /// </summary>
         /// <param name="node">The node to parse.</param>
-        private void ParseTableCell(XmlNode node, bool lastRow, bool lastTableCell)
+        private void ParseTableCell(XmlNode node, bool notLastRow, bool notLastCell)
         {
             // Add table cell
             XmlElement tableCell = null;
@@ -819,7 +819,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                 {
                     // Table cell properties
                     if (tdChild.Name == "w:tcPr")
-                        ParseTableCellProperties(tdChild, ref styles, lastRow, lastTableCell);
+                        ParseTableCellProperties(tdChild, ref styles, notLastRow, notLastCell);
 
                     // Other
                     else
@@ -881,8 +881,8 @@ namespace TELTATRO.CatapultMsWordImportKit
         /// </summary>
         /// <param name="node"></param>
         /// <param name="styles"></param>
-        /// <param name="lastRow">Specifies whether this is the last row in the table. Used to calculate borders.</param>
-        private void ParseTableCellProperties(XmlNode node, ref CssRulesetItem styles, bool lastRow, bool lastTableCell)
+        /// <param name="notLastRow">Specifies whether another row follows this one in the table. Used to calculate borders.</param>
+        private void ParseTableCellProperties(XmlNode node, ref CssRulesetItem styles, bool notLastRow, bool notLastCell)
         {
             // #### Added 25.09.2016 for fix issues with table style step 1 ####
             // Add created ruleset
@@ -953,14 +953,14 @@ namespace TELTATRO.CatapultMsWordImportKit
                     // Column span
                     else if (tableProperty.Name == "w:gridSpan")
                     {
-                        // Get row value
-                        int rowValues = tableProperty.GetAttributeInt("w:val");
+                        // Get span value
+                        int gridSpan = tableProperty.GetAttributeInt("w:val");
 
                         // Set
-                        if (!rowValues.Equals(int.MinValue))
+                        if (!gridSpan.Equals(int.MinValue))
                         {
                             XmlNode parent = mBlockStack.Peek();
-                            parent.SetAttribute("colspan", rowValues);
+                            parent.SetAttribute("colspan", gridSpan);
                         }
                     }
 
@@ -1033,7 +1033,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
             // Set border for all cells
             if (PreserveTableStyles)
-                SetBorderStyles(ref styles, lastRow, lastTableCell);
+                SetBorderStyles(ref styles, notLastRow, notLastCell);
 
             // Set cell margins for all cells
             if (PreserveTableStyles)
@@ -1339,7 +1339,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 
         /// Parses table row
-        private void ParseTableRow(XmlNode node, bool lastRow)
+        private void ParseTableRow(XmlNode node, bool notLastRow)
         {
             // Create table row
             XmlElement tableRow = mTargetDoc.CreateElement("tr");
@@ -1394,11 +1394,11 @@ namespace TELTATRO.CatapultMsWordImportKit
 
                         // Check if the 'w:tc' element is the last in the 'w:tr' element...
                         // This is for making the right border the interior border on all inner table cells
-                        bool lastTableCell = !(node.ChildNodes[node.ChildNodes.Count - 1] == trChild);
+                        bool notLastCell = !(node.ChildNodes[node.ChildNodes.Count - 1] == trChild);
 
 
                         // Parse cell
-                        ParseTableCell(trChild, lastRow, lastTableCell);
+                        ParseTableCell(trChild, notLastRow, notLastCell);
 
 
                         // Increment counters

@@ -119,7 +119,7 @@ namespace TELTATRO.CatapultMsWordImportKit {
 			set { mWordMLDocuments = value; }
 		}
 
-		private Dictionary<string, string>  _renamedStyles = new Dictionary<string, string>();
+		private Dictionary<string, string>  mRenamedStyles = new Dictionary<string, string>();
 
 		#endregion
 
@@ -334,12 +334,12 @@ namespace TELTATRO.CatapultMsWordImportKit {
 			SetProgress(0, progressCount);
 
 			var  invalidChars = "?*\"<>|%#";
-			var  invalidArry = invalidChars.ToCharArray();
+			var  invalidArray = invalidChars.ToCharArray();
 			var  pageLayouts = new List<KeyValuePair<Url, XmlDocument>>();
 
 			foreach (var  src in mWordMLDocuments) {
 				var  inputPath = src.ToString();
-				if (inputPath.IndexOfAny(invalidArry) >= 0) {
+				if (inputPath.IndexOfAny(invalidArray) >= 0) {
 					var  e = new LogEntry();
 					e.ErrorID = 150017;
 					e.Subsystem = S.Get(24, "MsWord Import");

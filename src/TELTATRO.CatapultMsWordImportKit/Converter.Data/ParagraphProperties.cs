@@ -12,7 +12,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
         public ParagraphStyle Style { get; set; }
         public Indent Indent { get; set; }
         public Spacing Spacing { get; set; }
-        public TextRunProperties TextRunPropoerties { get; set; }
+        public TextRunProperties TextRunProperties { get; set; }
 
         public ParagraphProperties(XmlNode node)
         {
@@ -37,7 +37,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
                 }
                 else if (child.Name == MsWordTags.TEXT_RUN_PROPERTIES)
                 {
-                    this.TextRunPropoerties = new TextRunProperties(child);
+                    this.TextRunProperties = new TextRunProperties(child);
                 }
             }
         }
