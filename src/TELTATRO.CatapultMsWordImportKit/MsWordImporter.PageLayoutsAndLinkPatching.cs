@@ -217,16 +217,13 @@ namespace TELTATRO.CatapultMsWordImportKit {
       Value frameWidth = pageSize.Width - pageMargins.Left - pageMargins.Right;
       Value frameHeight = wordDoc.GetContentHeight(hf.Type, hf.PageType, section);
       Value frameBottom, frameY;
-      string hfElementName;
       if ( hf.Type == HeaderFooter.HeaderFooterType.HEADER ) {
         frameBottom = (pageSize.Height - pageMargins.Bottom - (pageMargins.Header + frameHeight));
         frameY = pageMargins.Header - pageMargins.Top;
-        hfElementName = MsWordTags.HEADER;
       }
       else {
         frameBottom = pageMargins.Footer - pageMargins.Bottom;
         frameY = pageSize.Height - pageMargins.Top - pageMargins.Footer - frameHeight;
-        hfElementName = MsWordTags.FOOTER;
       }
 
       XmlElement frame = XmlDocumentWrapper.CreateElement(doc, CatapultPageLayoutFile.XmlTags.FRAME);
@@ -250,9 +247,6 @@ namespace TELTATRO.CatapultMsWordImportKit {
       mBlockStack = new Stack<XmlNode>();
       mBlockStack.Push(body);
 
-      XmlNodeList patchNodes = XmlNodeWrapper.LookupDescendantsWithAttribute(hf.XmlNode, hfElementName,
-          MsWordTagAttributes.TYPE, hf.Type.ToString().ToLower());
-
       foreach ( XmlNode node in hf.XmlNode.ChildNodes ) {
         if ( node.InnerText != string.Empty ) {
           ParseNode(node);
@@ -260,9 +254,7 @@ namespace TELTATRO.CatapultMsWordImportKit {
       }
 
       mBlockStack = tempBlockStack;
-      tempBlockStack = null;
       mTargetDoc = tempTargetDoc;
-      tempTargetDoc = null;
 
       html.AppendChild(body);
       content.AppendChild(html);
