@@ -219,7 +219,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 						currentNode.AppendChild(mathMLNode);
 					}
 
-					XmlNodeWrapper.AppendChildWithClone(mathMLNode, (XmlNode)mathml.DocumentElement);
+					XmlNodeWrapper.AppendChildWithClone(mathMLNode, mathml.DocumentElement);
 					return true;
 				}
 			}

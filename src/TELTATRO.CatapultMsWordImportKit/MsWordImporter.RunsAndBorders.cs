@@ -723,7 +723,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                         if (fontStyle == "on")
                             styles.Set("font-style", "italic");
                         else if (fontStyle == "off")
-                            styles.Set("font-style", (string)null);
+                            styles.Set("font-style", null);
                     }
                     else if (child.Name == "w:strike")
                     {
@@ -731,7 +731,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                         if (fontStrike == "on")
                             styles.Set("text-decoration", "line-through");
                         else if (fontStrike == "off")
-                            styles.Set("text-decoration", (string)null);
+                            styles.Set("text-decoration", null);
                     }
                     else if (child.Name == "w:caps")
                     {
@@ -739,7 +739,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                         if (fontCaps == "on")
                             styles.Set("text-transform", "uppercase");
                         else if (fontCaps == "off")
-                            styles.Set("text-transform", (string)null);
+                            styles.Set("text-transform", null);
                     }
                     else if (child.Name == "w:highlight")
                     {
@@ -790,7 +790,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                         if (fontCaps == "on")
                             styles.Set("font-variant", "small-caps");
                         else if (fontCaps == "off")
-                            styles.Set("font-variant", (string)null);
+                            styles.Set("font-variant", null);
                     }
                     else if (child.Name == "w:u")
                     {

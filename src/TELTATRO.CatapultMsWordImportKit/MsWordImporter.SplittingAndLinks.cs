@@ -637,7 +637,7 @@ XmlNodeWrapper.SetAttribute(linkNode, "href", dest);
 				ParseNode(node);
 			}
 
-			if (((XmlNode)mBlockStack.Peek()) == linkNode)
+			if (mBlockStack.Peek() == linkNode)
 				mBlockStack.Pop();
 		}
 
@@ -674,7 +674,7 @@ XmlNodeWrapper.SetAttribute(linkNode, "href", dest);
 					if (parentNode.Name == "a" && !String.IsNullOrEmpty(XmlNodeWrapper.GetAttributeString(parentNode, "name", null, true, null, true)))
 					{
 						mBlockStack.Pop();
-						parentNode = (XmlNode)mBlockStack.Peek();
+						parentNode = mBlockStack.Peek();
 					}
 
 					if (parentNode.Name != "body" && parentNode.Name != "table" && parentNode.Name != "div")

@@ -658,7 +658,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 			IUrl targetFolder = targetUrl.ToFolder();
 			XmlNode head = doc.DocumentElement.LookupDecendant("head");
-			if (CssStylesheetLinkList.FindHtmlStylesheetLink(currentCss.SourceUrl, targetFolder, head, (string)null, StylesheetType.Generic) == null)
+			if (CssStylesheetLinkList.FindHtmlStylesheetLink(currentCss.SourceUrl, targetFolder, head, null, StylesheetType.Generic) == null)
 			{
 				UrlList linkUrls = new UrlList(currentCss.SourceUrl);
 				linkUrls.AddRange(mAppliedTableStyles);

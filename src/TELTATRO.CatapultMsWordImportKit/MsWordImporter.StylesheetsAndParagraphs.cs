@@ -29,7 +29,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			base.PrimaryCss.SourceUrl = primaryCssLocation;
 			if (projectPrimaryCss != null && !projectPrimaryCss.IsEmpty)
 			{
-				IUrl primaryCssPath = ((IUrl)new Url(mTemporaryProject.ContentFolder, projectPrimaryCss.ToRelative(base.Project.ContentFolder)?.ToFolderPath())).AddFile(projectPrimaryCss.Name);
+				IUrl primaryCssPath = new Url(mTemporaryProject.ContentFolder, projectPrimaryCss.ToRelative(base.Project.ContentFolder)?.ToFolderPath()).AddFile(projectPrimaryCss.Name);
 				if (!File.Exists(primaryCssPath.ToFileSystemPath()))
 				{
 					CopyPrimaryCssToTempLocation(projectPrimaryCss, primaryCssPath);
@@ -440,7 +440,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 				var ind = 0;
 				if (paragraphProperties != null)
 				{
-					var element = (XmlElement)paragraphProperties.LookupChild("w:ind");
+					var element = paragraphProperties.LookupChild("w:ind");
 					if (element != null)
 					{
 						ind = element.GetAttributeInt("w:left", 0);
@@ -598,7 +598,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 						if (nextPPr != null)
 						{
-							var element = (XmlElement)nextPPr.LookupChild("w:ind");
+							var element = nextPPr.LookupChild("w:ind");
 							if (element != null)
 							{
 								ind = element.GetAttributeInt("w:left", 0);

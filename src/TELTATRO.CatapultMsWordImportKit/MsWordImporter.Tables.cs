@@ -1075,7 +1075,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 
                     // Set the column size, and place it into the style attribute
                     if (tempString != null)
-                        tableColumn.SetAttribute("style", "width: " + tempString.ToString() + ";");
+                        tableColumn.SetAttribute("style", "width: " + tempString + ";");
                 }
             }
         }
