@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J2: paragraph and run formatting, the Word styles as rules, the inline formatting options, languages. J9: the stylesheets.</summary>
+	/// <summary>Paragraph and run formatting, the Word styles as rules, the inline formatting options, languages; the stylesheets.</summary>
 	public class FormattingAndStylesheetTests
 	{
 		const string De = "<w:lang w:val=\"DE\"/>";

@@ -8,7 +8,7 @@ using PageKind = TELTATRO.CatapultMsWordImportKit.Converter.Data.HeaderFooter.He
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J8: headers and footers go to the master page and, when asked, to a page layout per section.</summary>
+	/// <summary>Headers and footers go to the master page and, when asked, to a page layout per section.</summary>
 	public class HeaderFooterTests
 	{
 		const string Layout = "Content/Resources/PageLayouts/Notes/section1.flpgl";

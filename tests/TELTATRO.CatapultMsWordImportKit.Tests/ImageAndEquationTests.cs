@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J5: embedded and linked images, compressed metafiles and equations.</summary>
+	/// <summary>Embedded and linked images, compressed metafiles and equations.</summary>
 	public class ImageAndEquationTests
 	{
 		const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J1: a WordML document becomes topics, a stylesheet, a TOC and a saved project file.</summary>
+	/// <summary>A WordML document becomes topics, a stylesheet, a TOC and a saved project file.</summary>
 	public class ImportTests
 	{
 		[Fact]

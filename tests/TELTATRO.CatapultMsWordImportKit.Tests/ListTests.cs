@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J3: Word lists become nested ul/ol lists, with bullets and numbers as list styles or as custom text.</summary>
+	/// <summary>Word lists become nested ul/ol lists, with bullets and numbers as list styles or as custom text.</summary>
 	public class ListTests
 	{
 		[Theory]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J6: hyperlinks, bookmarks, fields, notes, keywords, symbols, tabs, text boxes and bordered groups.</summary>
+	/// <summary>Hyperlinks, bookmarks, fields, notes, keywords, symbols, tabs, text boxes and bordered groups.</summary>
 	public class ReferenceTests
 	{
 		static string Field(string code, string result)

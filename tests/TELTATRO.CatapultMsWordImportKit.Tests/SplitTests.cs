@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J7: new topics at new-topic styles, character limits and page breaks; continuation links; the private FILENAME field.</summary>
+	/// <summary>New topics at new-topic styles, character limits and page breaks; continuation links; the private FILENAME field.</summary>
 	public class SplitTests
 	{
 		private static string Heading(string text, string bookmark, int id = 0)

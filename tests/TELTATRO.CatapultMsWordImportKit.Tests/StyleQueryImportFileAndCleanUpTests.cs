@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J10 the wizard's style queries, J11 the import file, J12 the clean-up.</summary>
+	/// <summary>The wizard's style queries, the import file, the clean-up.</summary>
 	public class StyleQueryImportFileAndCleanUpTests
 	{
 		const string MoreStyles =

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TELTATRO.CatapultMsWordImportKit.Tests
 {
-	/// <summary>J4: tables, their spans, header rows, borders and shading, and the table style settings.</summary>
+	/// <summary>Tables, their spans, header rows, borders and shading, and the table style settings.</summary>
 	public class TableTests
 	{
 		const string TableStyles = ImportRun.Styles +
