@@ -644,10 +644,10 @@ namespace TELTATRO.CatapultMsWordImportKit
 			XmlNode currentNode = mBlockStack.Peek();
 			mBlockStack.Pop();
 			XmlNode parentBlock = mBlockStack.Peek();
-			XmlNode txt = XmlDocumentWrapper.CreateElement(mTargetDoc, "TorbeTra:footnote");
-			XmlNodeWrapper.SetAttribute(txt, "class", noteClass);
-			parentBlock.AppendChild(txt);
-			mBlockStack.Push(txt);
+			XmlNode noteNode = XmlDocumentWrapper.CreateElement(mTargetDoc, "TorbeTra:footnote");
+			XmlNodeWrapper.SetAttribute(noteNode, "class", noteClass);
+			parentBlock.AppendChild(noteNode);
+			mBlockStack.Push(noteNode);
 			mInFootnote = true;
 			foreach (XmlNode iter in node.ChildNodes)
 			{

@@ -507,9 +507,9 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 		string GetTocLinkText( XmlNode node )
 		{
-			foreach (XmlNode x in node.LookupDescendantsWithAttribute( "w:instrText", null, null ))
+			foreach (XmlNode instrTextNode in node.LookupDescendantsWithAttribute( "w:instrText", null, null ))
 			{
-				string text = x.InnerText.Trim();
+				string text = instrTextNode.InnerText.Trim();
 				if ( ! string.IsNullOrEmpty( text ) )
 				{
 					if (text.StartsWith( "PAGEREF _Toc" ))
@@ -534,13 +534,13 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 			bool found = false;
 			string text = null;
-			foreach (XmlNode x in runNodes)
+			foreach (XmlNode runNode in runNodes)
 			{
 				if (found)
 				{
 					break;
 				}
-				foreach (XmlNode child in x.ChildNodes)
+				foreach (XmlNode child in runNode.ChildNodes)
 				{
 					if (child.NodeType != XmlNodeType.SignificantWhitespace)
 					{

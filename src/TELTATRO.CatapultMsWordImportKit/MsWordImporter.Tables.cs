@@ -99,14 +99,14 @@ namespace TELTATRO.CatapultMsWordImportKit
                         CssRulesetItem styles = new CssRulesetItem();
 
                         // Check all nodes
-                        foreach (XmlNode isSetNode in child.ChildNodes)
+                        foreach (XmlNode propertiesNode in child.ChildNodes)
                         {
                             // Run properties
-                            if (isSetNode.Name == "w:rPr")
-                                ParseRunProperties(isSetNode, true, ref styles);
+                            if (propertiesNode.Name == "w:rPr")
+                                ParseRunProperties(propertiesNode, true, ref styles);
 
                             // Table cell properties
-                            if (isSetNode.Name == "w:tcPr")
+                            if (propertiesNode.Name == "w:tcPr")
                             {
                                 // Set default type and class for all Xhtml options
                                 string tableStyleName = null;
@@ -116,7 +116,7 @@ namespace TELTATRO.CatapultMsWordImportKit
                                 CssRulesetItem headerTableCellStyle = new CssRulesetItem();
                                 headerTableCellStyle.Add(body);
                                 headerTableCellStyle.Add(styles);
-                                ParseTableCellProperties(isSetNode, ref headerTableCellStyle, false, false);
+                                ParseTableCellProperties(propertiesNode, ref headerTableCellStyle, false, false);
 
 
                                 //************************* Starting from xhtml here ***********************
@@ -1228,51 +1228,51 @@ namespace TELTATRO.CatapultMsWordImportKit
 
 
                         // Loop childnodes
-                        foreach (XmlNode tableProperty2 in tableProperty.ChildNodes)
+                        foreach (XmlNode borderNode in tableProperty.ChildNodes)
                         {
-                            if (tableProperty2.NodeType != XmlNodeType.SignificantWhitespace)
+                            if (borderNode.NodeType != XmlNodeType.SignificantWhitespace)
                             {
                                 // Get name
-                                string name = tableProperty2.Name.Substring(2);
+                                string name = borderNode.Name.Substring(2);
                                 // Top border
                                 if (name == "top")
                                 {
-                                    ParseBorderSettings(tableProperty2, "w:", "border-top-", ref mTopBorder);
+                                    ParseBorderSettings(borderNode, "w:", "border-top-", ref mTopBorder);
                                 }
 
 
                                 // Bottom border
                                 else if (name == "bottom")
                                 {
-                                    ParseBorderSettings(tableProperty2, "w:", "border-bottom-", ref mBottomBorder);
+                                    ParseBorderSettings(borderNode, "w:", "border-bottom-", ref mBottomBorder);
                                 }
 
 
                                 // Left border
                                 else if (name == "left")
                                 {
-                                    ParseBorderSettings(tableProperty2, "w:", "border-left-", ref mLeftBorder);
+                                    ParseBorderSettings(borderNode, "w:", "border-left-", ref mLeftBorder);
                                 }
 
 
                                 // Right border
                                 else if (name == "right")
                                 {
-                                    ParseBorderSettings(tableProperty2, "w:", "border-right-", ref mRightBorder);
+                                    ParseBorderSettings(borderNode, "w:", "border-right-", ref mRightBorder);
                                 }
 
 
                                 // Inside horizontal border (between table cells)
                                 else if (name == "insideH")
                                 {
-                                    ParseBorderSettings(tableProperty2, "w:", "border-bottom-", ref mInsideHBorder);
+                                    ParseBorderSettings(borderNode, "w:", "border-bottom-", ref mInsideHBorder);
                                 }
 
 
                                 // Inside vertical border (between table cells)
                                 else if (name == "insideV")
                                 {
-                                    ParseBorderSettings(tableProperty2, "w:", "border-right-", ref mInsideVBorder);
+                                    ParseBorderSettings(borderNode, "w:", "border-right-", ref mInsideVBorder);
                                 }
                             }
                         }
