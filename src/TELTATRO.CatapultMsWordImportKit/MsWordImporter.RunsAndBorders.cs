@@ -623,11 +623,13 @@ namespace TELTATRO.CatapultMsWordImportKit
 
                     if (spanElement.InnerText == " ")
                     {
+                        XmlNode previousSibling = spanElement.PreviousSibling;
                         if (spanElement.ParentNode != null) spanElement.ParentNode.RemoveChild(spanElement);
-                        if (spanElement.PreviousSibling != null && 
-                            spanElement.PreviousSibling.Name != "TorbeTra:footnote" && 
-                            spanElement.PreviousSibling.Name != "TorbeTra:xref")
-                            spanElement.PreviousSibling.InnerText += " "; // Needs to remain a space for non MadCap outputs
+                        XmlNode previousText = previousSibling?.SelectSingleNode("descendant-or-self::text()[last()]"); // its last text keeps the markup around it
+                        if (previousText != null && 
+                            previousSibling.Name != "TorbeTra:footnote" && 
+                            previousSibling.Name != "TorbeTra:xref")
+                            previousText.Value += " "; // Needs to remain a space for non MadCap outputs
                         else
                             mBlockStack.Peek().InnerXml += " ";
                     }

@@ -419,7 +419,11 @@ namespace TELTATRO.CatapultMsWordImportKit
 		/// </summary>
 		private XmlNode GetComputedStyleDefinition(string styleName)
 		{
-			XmlNode styleNode = GetStyleDefinition(styleName).CloneNode(true);
+			XmlNode styleNode = GetStyleDefinition(styleName)?.CloneNode(true);
+			if (styleNode == null)
+			{
+				return null;
+			}
 			// If it is based on another style, recursively process it
 			XmlNode basedOn = styleNode.LookupChild("w:basedOn");
 			if (basedOn != null)
@@ -801,7 +805,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			tagClass = null;
 
 			mStyleRoot = AcquireStylesRoot();
-			string realName = null;
+			string realName = styleName; // stays the id when the document does not define the style
 
 			XmlNode wordStyle = mStyleRoot.LookupChildWithAttribute("w:style", "w:styleId", styleName);
 			if (wordStyle != null)

@@ -801,7 +801,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 			}
 
 			bgColor = node.GetAttributeString(prefix + "fill", null, true); // FB 37455
-			if (!string.IsNullOrEmpty(bgColor))
+			if (!string.IsNullOrEmpty(bgColor) && bgColor != "auto") // an automatic fill is no background
 			{
 				styles.Set("background-color", $"#{bgColor}");
 			}

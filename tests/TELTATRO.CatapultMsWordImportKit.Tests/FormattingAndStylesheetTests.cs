@@ -15,10 +15,12 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 
 		static readonly string Body =
 			ImportRun.Para("Setup", "Heading1") +
-			"<w:p><w:pPr><w:jc w:val=\"center\"/><w:spacing w:before=\"120\" w:after=\"0\"/><w:ind w:left=\"720\" w:first-line=\"360\"/></w:pPr><w:r><w:t>Centred</w:t></w:r></w:p>" +
+			"<w:p><w:pPr><w:jc w:val=\"center\"/><w:shd w:val=\"clear\" w:color=\"auto\" w:fill=\"auto\"/><w:spacing w:before=\"120\" w:after=\"0\"/><w:ind w:left=\"720\" w:first-line=\"360\"/></w:pPr><w:r><w:t>Centred</w:t></w:r></w:p>" +
 			"<w:p><w:r><w:rPr>" + De + "</w:rPr><w:t>a </w:t></w:r><w:r><w:rPr><w:b/><w:i/><w:sz w:val=\"28\"/><w:color w:val=\"FF0000\"/>" + De + "</w:rPr><w:t>red</w:t></w:r>" +
 			"<w:r><w:rPr><w:highlight w:val=\"yellow\"/>" + De + "</w:rPr><w:t>lit</w:t></w:r><w:r><w:rPr><w:u w:val=\"single\"/>" + De + "</w:rPr><w:t>under</w:t></w:r>" +
 			"<w:r><w:rPr><w:vertAlign w:val=\"subscript\"/>" + De + "</w:rPr><w:t>2</w:t></w:r></w:p>" +
+			"<w:p><w:pPr><w:pStyle w:val=\"Missing\"/></w:pPr><w:r><w:rPr>" + De + "</w:rPr><w:t>x </w:t></w:r><w:r><w:rPr><w:i/>" + De + "</w:rPr><w:t>one</w:t></w:r>" +
+			"<w:r><w:rPr><w:b/>" + De + "</w:rPr><w:t> </w:t></w:r><w:r><w:rPr><w:i/>" + De + "</w:rPr><w:t>two</w:t></w:r></w:p>" +
 			"<wx:pBdrGroup><wx:borders><wx:top wx:val=\"solid\" wx:bdrwidth=\"10\" wx:color=\"auto\"/></wx:borders><wx:shd wx:val=\"clear\" wx:bgcolor=\"E6E6E6\"/>" +
 			ImportRun.Para("Note text") + "</wx:pBdrGroup>";
 
@@ -47,6 +49,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				Assert.Equal("background-color: #FFFF00;", StyleOf(topic, "//span[.='lit']"));
 				Assert.Equal("text-decoration: underline;", StyleOf(topic, "//span[.='under']"));
 				Assert.Equal("2", topic.SelectSingleNode("//sub").InnerText);
+				Assert.Equal("x one two", topic.SelectSingleNode("//p[starts-with(., 'x ')]").InnerText);
 				Assert.Equal("border-top-style: solid;border-top-width: 1pt;border-top-color: black;background-color: #E6E6E6;", StyleOf(topic, "//p[.='Note text']"));
 				Assert.Equal("de", topic.DocumentElement.GetAttribute("xml:lang"));
 
