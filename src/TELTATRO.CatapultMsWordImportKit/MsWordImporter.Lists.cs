@@ -83,7 +83,7 @@ namespace TELTATRO.CatapultMsWordImportKit
         CssRulesetItem style = new CssRulesetItem();
         string margin = null;
         int twipsMargin = customText.GetAttributeInt("wx:wTabAfter", Int32.MinValue);
-        if (twipsMargin < 0)
+        if (twipsMargin < 0 && twipsMargin != Int32.MinValue)
           twipsMargin = 0;
         
         if (!twipsMargin.Equals(Int32.MinValue))
@@ -189,7 +189,7 @@ namespace TELTATRO.CatapultMsWordImportKit
               if (parentLvl != null)
               {
                 XmlNode parentIndent = parentLvl.LookupDecendant("w:ind");
-                parentLeftIndent = parentIndent.GetAttributeInt("w:left", Int32.MinValue);
+                parentLeftIndent = parentIndent.GetAttributeInt("w:left", 0);
               }
             }
           }
@@ -235,7 +235,7 @@ namespace TELTATRO.CatapultMsWordImportKit
         // This creates a custom indent attribute that isn't a part of standard docx.
         // It will not cause invalid documents if unrecognized by other readers.
         int wTabBefore = customText.GetAttributeInt("wx:wTabBefore", Int32.MinValue);
-        if (wTabBefore < 0)
+        if (wTabBefore < 0 && wTabBefore != Int32.MinValue)
           wTabBefore = 0;
         if (!wTabBefore.Equals(Int32.MinValue))
         {
@@ -248,7 +248,7 @@ namespace TELTATRO.CatapultMsWordImportKit
         // of the next "word" when looking for the list content. This just keeps the bullet adjcent to the word below.
         string wTabAfter = null;
         wTabBefore = customText.GetAttributeInt("wx:wTabAfter", Int32.MinValue);
-        if (wTabBefore < 0)
+        if (wTabBefore < 0 && wTabBefore != Int32.MinValue)
           wTabBefore = 0;
         if (!wTabBefore.Equals(Int32.MinValue))
         {
@@ -900,7 +900,8 @@ namespace TELTATRO.CatapultMsWordImportKit
         str = str.ToLower();
         foreach (char let in str)
         {
-          end += let - ASCIInum + 1;
+          // past z Word repeats the letter (aa, bb, ...): each repeat adds 26
+          end += end == 0 ? let - ASCIInum + 1 : 26;
         }
 
         return end;

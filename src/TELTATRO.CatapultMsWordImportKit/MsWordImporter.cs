@@ -181,6 +181,7 @@ namespace TELTATRO.CatapultMsWordImportKit {
 		protected int  ToDecimalFromRoman(int  ch) {
 			switch (ch) {
 				case 'M':  return 1000;	//  M = 1000
+				case 'D':  return 500;	//	D = 500
 				case 'C':  return 100;	//	C = 100
 				case 'L':  return 50;	//	L = 50
 				case 'X':  return 10;	//	X = 10

@@ -62,20 +62,36 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 		public void StartNumbersComeFromCustomListText()
 		{
 			string lists = string.Empty, items = string.Empty;
-			int[] formats = { 0, 4, 3, 2, 1 };
-			string[] texts = { "7.", "c)", "(C)", "iv.", "XIV." };
+			int[] formats = { 0, 4, 3, 2, 1, 4, 1 };
+			string[] texts = { "7.", "c)", "(C)", "iv.", "XIV.", "bb)", "CDXIV." };
 			for (int n = 0; n < formats.Length; n++)
 			{
 				lists += Def(n, Level(0, formats[n], "%1.")) + List(n + 1, n);
 				items += Item("item", 0, n + 1, texts[n]) + ImportRun.Para("text");
 			}
 			// Nested labels as Word writes them: the nested lists start at their own number, not at 11 or 21.
-			lists += Def(5, Level(0, 0, "%1.") + Level(1, 0, "%1.%2.")) + List(6, 5);
-			items += Item("Prepare", 0, 6, "1.") + Item("Unpack", 1, 6, "1.1.") + Item("Check", 1, 6, "1.2.") + Item("Install", 0, 6, "2.") + Item("Connect", 1, 6, "2.1.");
+			lists += Def(7, Level(0, 0, "%1.") + Level(1, 0, "%1.%2.")) + List(8, 7);
+			items += Item("Prepare", 0, 8, "1.") + Item("Unpack", 1, 8, "1.1.") + Item("Check", 1, 8, "1.2.") + Item("Install", 0, 8, "2.") + Item("Connect", 1, 8, "2.1.");
 			XmlNode body = Import(lists, items);
 
-			Assert.Equal(new[] { "7", "3", "3", "4", "14", "1", "1", "1" }, Starts(body));
+			// past z Word repeats the letter: bb is 28
+			Assert.Equal(new[] { "7", "3", "3", "4", "14", "28", "414", "1", "1", "1" }, Starts(body));
 			Assert.Null(body.SelectSingleNode("//span"));
+		}
+
+		[Fact]
+		public void IndentsAndTabsThatWordLeavesOutSetNoMargin()
+		{
+			// the parent level has no left indent, a label no tab after it, a list of no known definition no tabs; an unknown style is no list style
+			string lists = Def(0, Level(0, 0, "%1.").Replace(" w:left=\"720\"", string.Empty) + Level(1, 0, "%2.")) + List(1, 0);
+			XmlNode body = Import(lists, Item("One", 0, 1, "1.") + Item("Nested", 1, 1, "1.") + Item("Two", 0, 1, "2.").Replace(" wx:wTabAfter=\"270\"", string.Empty) + ImportRun.Para("Then") +
+			                             Item("Local", 0, 9, "*").Replace(" wx:wTabBefore=\"360\" wx:wTabAfter=\"270\"/>", "/><wx:font wx:val=\"Symbol\"/>") +
+			                             Item("Unknown", 0, 9, "-").Replace("<w:pPr>", "<w:pPr><w:pStyle w:val=\"Missing\"/>"), false);
+
+			Assert.Equal("h1'Lists' ol(li(p'One' ol(li(p'Nested'))) li(p'Two')) p'Then' ul(li(p'Local' p'Unknown'))", Shape(body));
+			Assert.EndsWith("margin-left: 72pt;", body.SelectSingleNode("ol/li/ol/@style").Value);
+			Assert.Null(body.SelectSingleNode("ol/li[2]/p/span/@style"));
+			Assert.Equal("list-style-type: disc;", body.SelectSingleNode("ul/@style").Value);
 		}
 
 		[Fact]
