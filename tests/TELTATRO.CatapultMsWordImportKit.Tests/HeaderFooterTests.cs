@@ -101,19 +101,21 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 		public void ContentHeightTakesLineSpacingRunSizeStyleSizeOrTwelvePoints()
 		{
 			string styles = ImportRun.Styles + "<w:style w:type=\"paragraph\" w:styleId=\"Header\"><w:basedOn w:val=\"Normal\"/><w:pPr><w:pStyle w:val=\"Header\"/></w:pPr></w:style>" +
-			                "<w:style w:type=\"paragraph\" w:styleId=\"Spaced\"><w:basedOn w:val=\"Normal\"/><w:pPr><w:spacing w:line=\"480\" w:line-rule=\"auto\"/></w:pPr></w:style>";
+			                "<w:style w:type=\"paragraph\" w:styleId=\"Spaced\"><w:basedOn w:val=\"Normal\"/><w:pPr><w:spacing w:line=\"480\" w:line-rule=\"auto\"/></w:pPr></w:style>" +
+			                "<w:style w:type=\"paragraph\" w:styleId=\"Bare\"><w:basedOn w:val=\"Normal\"/></w:style>";
 			string hf = Hf("hdr", "first", "<w:p><w:pPr><w:spacing w:line=\"360\"/></w:pPr><w:r><w:t>line</w:t></w:r></w:p>") +
 			            Hf("hdr", "odd", ImportRun.Para("size", null, "<w:sz w:val=\"16\"/>")) +
 			            Hf("hdr", "even", ImportRun.Para("style", "Header")) +
-			            Hf("ftr", "odd", "<w:p><w:r><w:t>plain</w:t></w:r><w:r><w:t> text</w:t></w:r><w:r><w:fldChar w:fldCharType=\"begin\"/></w:r><w:r><w:br/></w:r><w:r><w:t>two</w:t></w:r></w:p><w:p/>") +
+			            Hf("ftr", "odd", "<w:p><w:r><w:t>plain</w:t></w:r><w:r><w:t> text</w:t></w:r><w:r><w:fldChar w:fldCharType=\"begin\"/></w:r><w:r><w:br/></w:r><w:r><w:t>two</w:t></w:r></w:p><w:p/>" +
+			               ImportRun.Para("bare", "Bare") + ImportRun.Para("unknown", "Missing")) +
 			            Hf("ftr", "first", "<w:p><w:pPr><w:spacing w:line=\"360\" w:line-rule=\"auto\"/></w:pPr><w:r><w:rPr><w:sz w:val=\"16\"/></w:rPr><w:t>one</w:t></w:r><w:r><w:rPr><w:sz w:val=\"16\"/></w:rPr><w:t> line</w:t></w:r></w:p>" + ImportRun.Para("double", "Spaced"));
 			var xml = new XmlDocument();
 			xml.LoadXml(ImportRun.Document(Section(hf), styles));
 			var word = new WordDocument(xml.DocumentElement);
 
 			// line spacing 18pt; 8pt run plus 1pt above and below; Header based on Normal's 10pt; two lines of text runs, 12pt each (a paragraph's runs share a line,
-			// field runs and empty paragraphs add nothing); 1.5 lines of 10pt runs and double lines of Normal's 10pt (the auto rule counts lines); no even footer
-			Assert.Equal("18pt 10pt 10pt 24pt 35pt 0pt", string.Join(" ",
+			// field runs and empty paragraphs add nothing), a style of nothing but its base (Normal's 10pt) and an undefined style (12pt); 1.5 lines of 10pt runs and double lines of Normal's 10pt (the auto rule counts lines); no even footer
+			Assert.Equal("18pt 10pt 10pt 46pt 35pt 0pt", string.Join(" ",
 				word.GetContentHeight(Kind.HEADER, PageKind.FIRST, 0), word.GetContentHeight(Kind.HEADER, PageKind.ODD, 0),
 				word.GetContentHeight(Kind.HEADER, PageKind.EVEN, 0), word.GetContentHeight(Kind.FOOTER, PageKind.ODD, 0),
 				word.GetContentHeight(Kind.FOOTER, PageKind.FIRST, 0), word.GetContentHeight(Kind.FOOTER, PageKind.EVEN, 0)));

@@ -70,7 +70,7 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
         public Value GetContentHeight(HeaderFooter.HeaderFooterType type, HeaderFooter.HeaderFooterPageType pageType, int section)
         {
             // we basically want to get the font size and spacing for each paragraph and add the total together
-            HeaderFooter hf = Body.Sections[section].SectionProperties.GetHeaderFooterForPage(type, pageType);
+            HeaderFooter hf = (Body.Sections[section].SectionProperties ?? Body.Sections[Body.Sections.Count - 1].SectionProperties).GetHeaderFooterForPage(type, pageType);
             Value val = new Value(0, Unit.Points);
             if (hf != null)
             {
@@ -137,6 +137,10 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
             Value val = null;
 
             Style style = GetStyle(styleId);
+            if (style == null)
+            {
+                return null;
+            }
 
             if (style.TextProperties != null && style.TextProperties.Size != null)
             {
@@ -160,6 +164,11 @@ namespace TELTATRO.CatapultMsWordImportKit.Converter.Data
                         val = this.FindLineSizeForStyle(style.BasedOn);
                     }
                 }
+            }
+            else if (style.BasedOn != null)
+            {
+                // style defines neither, check BasedOn style
+                val = this.FindLineSizeForStyle(style.BasedOn);
             }
 
             return val;
