@@ -467,14 +467,13 @@ namespace TELTATRO.CatapultMsWordImportKit
 
       // Stylesheet
       string ss = XmlRoot.GetAttributeString("Stylesheet", null);
-      if (!string.IsNullOrEmpty(ss)) {
-        mStylesheet = new Url(BaseUrl, ss);
-      }
+      mStylesheet = string.IsNullOrEmpty(ss) ? null : new Url(BaseUrl, ss);
       string ts = XmlRoot.GetAttributeString("TableStyleSheet", null);
       mTableStyleSheet = string.IsNullOrEmpty(ts) ? null : new Url(BaseUrl, ts);
 
       // Cache new topic styles
       var newtopicsnode = XmlRoot.LookupChild("NewTopicStyles");
+      mNewTopicStyles = new StringList();
       if (newtopicsnode != null) {
         mNewTopicStyles = newtopicsnode.GetStringList("StyleName", "Name");
       }

@@ -110,6 +110,12 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 				Assert.Equal(new Url(folder + "/extra.css"), loaded.Stylesheet);
 				Assert.Equal(new Url(folder + "/Table.css"), loaded.TableStyleSheet);
 
+				// a file without them leaves no stylesheet or new-topic styles of the one loaded before
+				File.WriteAllText(folder + "/Bare.mswordimport", "<MsWordImport />");
+				Assert.True(loaded.TryLoad(new Url(folder + "/Bare.mswordimport")));
+				Assert.Null(loaded.Stylesheet);
+				Assert.Empty(loaded.NewTopicStyles);
+
 				File.WriteAllText(folder + "/Broken.mswordimport", "<MsWordImport");
 				Assert.False(loaded.TryLoad(new Url(folder + "/Broken.mswordimport")));
 				Assert.False(loaded.TryLoad(new Url(folder + "/Missing.mswordimport")));
