@@ -269,6 +269,7 @@ namespace TELTATRO.CatapultMsWordImportKit
 					else
 					{
 							// Not base64... link to the external file
+						isEquation = false; // ehh, not really an equation
 						imageTargetUrl = new Url( imageName );
 						imageTargetUrl = imageTargetUrl.ToAbsolute( mSourceUrl.ToFolder() );
 						if ( ! imageTargetUrl.DoesFileExist() )

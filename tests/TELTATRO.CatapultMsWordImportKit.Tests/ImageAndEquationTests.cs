@@ -50,14 +50,16 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 		public void ImportWritesImagesAndConvertsMetafilesAndEquations()
 		{
 			string body = ImportRun.Para("Pictures", "Heading1") +
-			              Picture("01.png", Png, "alt=\"Title: Logo - Description: The product logo\"") + Picture("02.wmz", Gzip(Wmf)) + Equation;
+			              Picture("01.png", Png, "alt=\"Title: Logo - Description: The product logo\"") + Picture("02.wmz", Gzip(Wmf)) + Equation +
+			              Picture("Formula.png", null, "equationxml=\"" + SecurityElement.Escape(Omml.Substring(0, Omml.IndexOf("<w:body>")) + "<w:body/></w:wordDocument>") + "\"");
 			using (var run = new ImportRun("Manual", ImportRun.Document(body)))
 			{
+				File.WriteAllBytes(Path.Combine(run.Folder, "Formula.png"), Convert.FromBase64String(Png));
 				Assert.True(run.Run());
 
 				XmlDocument topic = run.Load("Content/Pictures.htm");
 				XmlNodeList images = topic.SelectNodes("//img");
-				Assert.Equal(2, images.Count);
+				Assert.Equal(3, images.Count);
 				XmlElement logo = (XmlElement)images[0];
 				Assert.Equal("Resources/Images/Manual/Pictures.png", logo.GetAttribute("src"));
 				Assert.Equal("Logo", logo.GetAttribute("alt"));
@@ -67,7 +69,9 @@ namespace TELTATRO.CatapultMsWordImportKit.Tests
 
 				// the metafile is unpacked and rendered; only its PNG stays
 				Assert.Equal("Resources/Images/Manual/Pictures1.png", ((XmlElement)images[1]).GetAttribute("src"));
-				Assert.Equal("Manual/Pictures.png,Manual/Pictures1.png", Images(run));
+				Assert.Equal("Formula.png,Manual/Pictures.png,Manual/Pictures1.png", Images(run));
+				// an equation with no math to convert keeps its linked picture
+				Assert.Equal("Resources/Images/Formula.png", ((XmlElement)images[2]).GetAttribute("src"));
 
 				XmlNode math = topic.SelectSingleNode("//*[local-name()='equation']/*[local-name()='math']");
 				Assert.Equal("http://www.w3.org/1998/Math/MathML", math.NamespaceURI);
