@@ -30,18 +30,19 @@ namespace TELTATRO.CatapultMsWordImportKit.Example
 			CatapultProject project = newProject ? CatapultProject.Create(projectFolder, importFile.ProjectName) : CatapultProject.Open(projectFile);
 
 			string temporaryFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-			var wordML = new UrlList();
-			foreach (IUrl document in importFile.Files)
-			{
-				var temporary = new Url(Path.Combine(temporaryFolder, document.GetFileName() + ".xml")) { Tag = new Url(document) };
-				File.Copy(document.ToFileSystemPath(), temporary.ToFileSystemPath());
-				wordML.Add(temporary);
-			}
-
-			var importer = new MsWordImporter { ImportDocument = importFile, SourceUrls = wordML, NewProjectImport = newProject };
-			importer.Initialize(project);
+			MsWordImporter importer = null;
 			try
 			{
+				var wordML = new UrlList();
+				foreach (IUrl document in importFile.Files)
+				{
+					var temporary = new Url(Path.Combine(temporaryFolder, document.GetFileName() + ".xml")) { Tag = new Url(document) };
+					File.Copy(document.ToFileSystemPath(), temporary.ToFileSystemPath());
+					wordML.Add(temporary);
+				}
+
+				importer = new MsWordImporter { ImportDocument = importFile, SourceUrls = wordML, NewProjectImport = newProject };
+				importer.Initialize(project);
 				Console.WriteLine("Paragraph styles:");
 				foreach (string style in importer.GetUsedParagraphStyles())
 					Console.WriteLine("  {0}: {1}", style, importer.GetCssStylesForWordStyle(style));
@@ -68,9 +69,11 @@ namespace TELTATRO.CatapultMsWordImportKit.Example
 			}
 			finally
 			{
-				importer.CleanUp();
-				Directory.Delete(temporaryFolder);
-				Directory.Delete(importer.TemporaryProject.BaseUrl.ToFileSystemPath(), true);
+				// with all it holds: when a document could not be copied, the importer never took the copies made before it
+				importer?.CleanUp();
+				Directory.Delete(temporaryFolder, true);
+				if (importer?.TemporaryProject != null)
+					Directory.Delete(importer.TemporaryProject.BaseUrl.ToFileSystemPath(), true);
 			}
 		}
 
